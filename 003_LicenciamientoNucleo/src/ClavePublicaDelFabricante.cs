@@ -33,7 +33,11 @@ public static class ClavePublicaDelFabricante
     {
         // The caller owns the returned instance; the verifier disposes it in its finally block, so
         // a provider must hand out a fresh key each call.
+#if NETFRAMEWORK
+        var rsa = new RsaConBouncyCastle();
+#else
         var rsa = RSA.Create();
+#endif
         // Bytes read are discarded; an invalid key string throws here, which the verifier turns
         // into a FirmaInvalida rejection.
         rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(Spki), out _);
