@@ -1,6 +1,7 @@
 #if NETFRAMEWORK
 using System;
 using System.Security.Cryptography;
+using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -69,7 +70,9 @@ internal sealed class RsaConBouncyCastle : RSA
         var firmante = PssSigner.CreateRawSigner(new RsaBlindedEngine(), new Sha256Digest());
         firmante.Init(false, _clave);
         firmante.BlockUpdate(hash, 0, hash.Length);
-        return firmante.VerifySignature(signature);
+        // Una firma de otro largo o mayor que el módulo no verifica: false, como en net8.
+        try { return firmante.VerifySignature(signature); }
+        catch (CryptoException) { return false; }
     }
 
     public override byte[] SignHash(byte[] hash, HashAlgorithmName hashAlgorithm, RSASignaturePadding padding) =>
