@@ -77,10 +77,10 @@ public sealed class ProcesoDeDesinstalacion
             catch (Exception e)
             {
                 r.Error = $"{Pasos[i]}: {ProcesoDeInstalacion.Describir(e)}";
-                progreso.Report(new EventoDeInstalacion(i, EstadoDePaso.Fallido, ProcesoDeInstalacion.Describir(e)));
+                progreso.Report(new EventoDeInstalacion(i, EstadoDePaso.Error, ProcesoDeInstalacion.Describir(e)));
                 return r;
             }
-            progreso.Report(new EventoDeInstalacion(i, r.Avisos.Count > avisosAntes ? EstadoDePaso.ConAviso : EstadoDePaso.Listo, "Listo."));
+            progreso.Report(new EventoDeInstalacion(i, r.Avisos.Count > avisosAntes ? EstadoDePaso.CompletadoConAviso : EstadoDePaso.Completado, "Listo."));
         }
 
         r.Exito = true;

@@ -91,7 +91,7 @@ public sealed class ProcesoDeInstalacion
             progreso.Report(new EventoDeInstalacion(paso, EstadoDePaso.EnCurso, Pasos[paso]));
 
             // Counting warnings before the step lets only the ones this step added decide between
-            // ConAviso and Lista.
+            // CompletadoConAviso and Completado.
             var avisos = resultado.Avisos.Count;
             try
             {
@@ -112,14 +112,14 @@ public sealed class ProcesoDeInstalacion
                 // también la causa
                 var mensajeDelError = Describir(ex);
                 resultado.Error = $"{Pasos[paso]}: {mensajeDelError}";
-                progreso.Report(new EventoDeInstalacion(paso, EstadoDePaso.Fallido, mensajeDelError));
+                progreso.Report(new EventoDeInstalacion(paso, EstadoDePaso.Error, mensajeDelError));
                 // The first failing step ends the installation; later steps never run, and Exito
                 // stays false.
                 return resultado;
             }
 
             var huboAvisos = resultado.Avisos.Count > avisos;
-            progreso.Report(new EventoDeInstalacion(paso, huboAvisos ? EstadoDePaso.ConAviso : EstadoDePaso.Lista,
+            progreso.Report(new EventoDeInstalacion(paso, huboAvisos ? EstadoDePaso.CompletadoConAviso : EstadoDePaso.Completado,
                 huboAvisos ? string.Join(" ", resultado.Avisos.Skip(avisos)) : "Listo."));
         }
 
@@ -134,7 +134,7 @@ public sealed class ProcesoDeInstalacion
 
     private void DetenerAnterior(Action<string> registrar)
     {
-        if (_ops.ConsultarServicio(Producto.NombreDelServicio) == EstadoDeServicio.NoExiste)
+        if (_ops.ConsultarServicio(Producto.NombreDelServicio) == EstadoDeServicio.NoInstalado)
         {
             // With no previous service there is nothing to stop, so the step is reported as
             // skipped rather than done.

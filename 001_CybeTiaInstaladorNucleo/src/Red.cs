@@ -95,4 +95,17 @@ public static class DireccionesDelEquipo
     /// so they are never proposed.
     /// </summary>
     internal static bool EsVisible(string ip) => !ip.StartsWith("169.254.") && !ip.StartsWith("127.");
+
+    /// <summary>
+    /// El host nombra a esta máquina: localhost, una dirección de loopback, el nombre del equipo o una de
+    /// las <paramref name="propias"/>.
+    /// </summary>
+    public static bool EsEsteEquipo(string host, IEnumerable<string> propias)
+    {
+        host = host.Trim().Trim('[', ']');
+        return host.Equals("localhost", StringComparison.OrdinalIgnoreCase)
+            || host == "." || host.StartsWith("127.") || host == "::1"
+            || host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase)
+            || propias.Contains(host, StringComparer.OrdinalIgnoreCase);
+    }
 }

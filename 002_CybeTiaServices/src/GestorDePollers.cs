@@ -596,7 +596,7 @@ public sealed class GestorDePollers : BackgroundService
         _actividad.Enqueue(new ActividadDeZona(
             Secuencia: secuencia, CamaraId: camara.CamaraId, Espacio: espacio,
             Indice: evento.IndiceEnCamara, Activo: evento.Activo,
-            Momento: DateTimeOffset.UtcNow, TipoDeEvento: tipo, Resultado: resultado,
+            Momento: DateTimeOffset.UtcNow, Evento: tipo, Resultado: resultado,
             Grupo: grupo, GrupoRetenido: grupoRetenido));
         // Activity is capped at the newest 500 entries. Sequence numbers keep increasing, so a
         // cursor stays valid after trimming.

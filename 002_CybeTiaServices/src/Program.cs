@@ -231,7 +231,7 @@ app.MapGet("/api/salud", (GestorDePollers g, AnalyticsEventSink sink,
 {
     // The pause state comes from the sink and is combined with the per-camera states into a single
     // snapshot.
-    var s = g.Salud.Instantanea(g.Estados, pausado: sink.EnPausa, pausadoHasta: sink.PausadoHasta);
+    var s = g.Salud.Instantanea(g.Estados, eventServerEnPausa: sink.EnPausa, pausadoHasta: sink.PausadoHasta);
     var servidores = EstadosDeServidores.Armar(g.Salud, sink, mip.Value, evt.Value, DateTimeOffset.UtcNow);
     return new
     {

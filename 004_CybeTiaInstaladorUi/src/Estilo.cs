@@ -5,14 +5,18 @@ namespace CybeTia.Instalador.Ui;
 /// <summary>Recursos visuales y auxiliares de presentación compartidos por todas las páginas.</summary>
 internal static class Estilo
 {
-    /// <summary>Panel a lo ancho (una columna) del que cuelgan las filas de una página. El desplazable se usa donde el texto crece (instalación).</summary>
-    public static TableLayoutPanel Columna(bool desplazable = false)
+    /// <summary>Panel a lo ancho (una columna) del que cuelgan las filas de una página. El desplazable se usa donde el texto crece (instalación); el autoSize toma el alto de sus filas, arriba de su celda, en vez de llenarla.</summary>
+    public static TableLayoutPanel Columna(bool desplazable = false, bool autoSize = false)
     {
         // Rows are added one at a time through Agregar, so the panel starts with zero rows and a
         // single column taking the full width.
         var panel = new TableLayoutPanel
         {
-            Dock = DockStyle.Fill,
+            // Anchor antes que Dock: asignar Anchor anula el Dock.
+            Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
+            Dock = autoSize ? DockStyle.None : DockStyle.Fill,
+            AutoSize = autoSize,
+            AutoSizeMode = AutoSizeMode.GrowAndShrink,
             ColumnCount = 1,
             RowCount = 0,
             AutoScroll = desplazable,
@@ -37,13 +41,13 @@ internal static class Estilo
     }
 
     /// <summary>Etiqueta de texto que se ajusta al ancho disponible.</summary>
-    public static Label Parrafo(string texto, Font? fuente = null, Color? color = null, int separacion = 10) => new()
+    public static Label Parrafo(string texto, Font? fuente = null, Color? color = null, int separacion = 10, int marginSuperior = 0) => new()
     {
         Text = texto,
         AutoSize = true,
         Font = fuente ?? Normal,
         ForeColor = color ?? SystemColors.ControlText,
-        Margin = new Padding(0, 0, 0, separacion),
+        Margin = new Padding(0, marginSuperior, 0, separacion),
         Anchor = AnchorStyles.Left | AnchorStyles.Right,
         UseMnemonic = false
     };

@@ -98,7 +98,7 @@ internal sealed class VentanaPrincipal : Form
         var areaPasos = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 16, 0, 0) };
         // The steps are reversed because Dock=Top places the last control added at the top; this
         // way the first step ends up at the top.
-        foreach (var paso in _pasos.Reverse())
+        foreach (var paso in _pasos.AsEnumerable().Reverse())
         {
             areaPasos.Controls.Add(paso);
         }

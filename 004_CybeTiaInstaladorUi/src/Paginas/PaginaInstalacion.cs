@@ -74,7 +74,7 @@ internal sealed class PaginaInstalacion : Pagina
         };
         Estilo.Agregar(columna, _barra);
 
-        _estado = Estilo.Agregar(columna, Estilo.Parrafo("Preparando la instalación…", Estilo.Negrita, margen: 6));
+        _estado = Estilo.Agregar(columna, Estilo.Parrafo("Preparando la instalación…", Estilo.Negrita, separacion: 6));
 
         _registro = new TextBox
         {

@@ -16,10 +16,10 @@ internal sealed class PaginaLicencia : Pagina
     public PaginaLicencia(EstadoDelAsistente estado)
         : base(estado)
     {
-        TableLayoutPanel columna = Estilo.Columna(crece: true);
+        TableLayoutPanel columna = Estilo.Columna(desplazable: true);
 
         Estilo.Agregar(columna, Estilo.Parrafo(
-            "Adjuntá el archivo de licencia (.lic) que recibiste de soporte@integrador.example. Se verifica en el momento, antes de instalar nada.", margen: 10));
+            "Adjuntá el archivo de licencia (.lic) que recibiste de soporte@integrador.example. Se verifica en el momento, antes de instalar nada.", separacion: 10));
 
         _zona = new Panel
         {
@@ -175,7 +175,7 @@ internal sealed class PaginaLicencia : Pagina
             Dato("Módulos", string.Join(", ", lic.Modulos)),
             Dato("Vencimiento", vence),
             Dato("Identificador", lic.Id),
-            Estilo.Parrafo("Hacé clic en Instalar para continuar.", color: Estilo.TextoSecundario, margen: 8));
+            Estilo.Parrafo("Hacé clic en Instalar para continuar.", color: Estilo.TextoSecundario, separacion: 8));
     }
 
     /// <summary>Tarjeta roja con el motivo del rechazo y qué hacer.</summary>
@@ -183,19 +183,19 @@ internal sealed class PaginaLicencia : Pagina
     {
         string explicacion = r.Motivo switch
         {
-            MotivoDeRechazo.NoEncontrada => "No se encontró el archivo.",
-            MotivoDeRechazo.ServidorEquivocado => "La licencia fue emitida para otro servidor. " +
+            MotivoDeRechazo.ArchivoNoEncontrado => "No se encontró el archivo.",
+            MotivoDeRechazo.HuellaNoCoincide => "La licencia fue emitida para otro servidor. " +
                 "Solicitá una con la huella de este servidor (paso anterior).",
             MotivoDeRechazo.Vencida => $"La licencia venció el {r.Licencia?.Vence?.ToLocalTime():dd/MM/yyyy}. " +
                 "Escribí a soporte@integrador.example para renovarla.",
-            MotivoDeRechazo.ModuloAusente => "La licencia no incluye la integración CybeTia. Escribí a soporte@integrador.example.",
+            MotivoDeRechazo.ModuloNoHabilitado => "La licencia no incluye la integración CybeTia. Escribí a soporte@integrador.example.",
             _ => "El archivo no es una licencia válida o fue modificado. Pedí una nueva a soporte@integrador.example.",
         };
 
         return Estilo.Recuadro(Estilo.Error,
             Estilo.Parrafo("✖  La licencia no se puede usar", Estilo.Seccion, Estilo.Error, 8),
-            Estilo.Parrafo(explicacion, margen: 6),
-            Estilo.Parrafo(r.Detalle, color: Estilo.TextoSecundario, margen: 8));
+            Estilo.Parrafo(explicacion, separacion: 6),
+            Estilo.Parrafo(r.Detalle, color: Estilo.TextoSecundario, separacion: 8));
     }
 
     private static Control Dato(string nombre, string valor)
@@ -211,7 +211,7 @@ internal sealed class PaginaLicencia : Pagina
         fila.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
         fila.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         fila.Controls.Add(new Label { Text = nombre, AutoSize = true, ForeColor = Estilo.TextoSecundario, Margin = Padding.Empty }, 0, 0);
-        fila.Controls.Add(Estilo.Parrafo(valor, Estilo.Negrita, margen: 0), 1, 0);
+        fila.Controls.Add(Estilo.Parrafo(valor, Estilo.Negrita, separacion: 0), 1, 0);
         return fila;
     }
 }

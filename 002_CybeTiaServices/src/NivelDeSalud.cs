@@ -1,0 +1,3 @@
+namespace CybeTia.Services;
+
+public enum NivelDeSalud { Iniciando, Operativo, Degradado, Error }

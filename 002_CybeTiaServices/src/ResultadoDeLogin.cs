@@ -1,0 +1,3 @@
+namespace CybeTia.Services;
+
+public enum ResultadoDeLogin { Ok, Rechazado, Bloqueado, SinServidor, SinUsuarioConfigurado, NoPermitido }

@@ -1,0 +1,3 @@
+namespace CybeTia.Services;
+
+public enum ResultadoDeReinicio { Aceptado, Reciente, NoEsServicio, Deshabilitado }

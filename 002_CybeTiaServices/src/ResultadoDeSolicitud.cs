@@ -1,0 +1,3 @@
+namespace CybeTia.Services;
+
+public enum ResultadoDeSolicitud { Aceptada, YaEnCurso, SinConexion, NoExiste }

@@ -1,0 +1,3 @@
+namespace CybeTia.Services;
+
+public enum VeredictoDelPanel { Permitido, OtroEquipo, HostNoPermitido, RequiereLogin, FaltaEncabezado }
