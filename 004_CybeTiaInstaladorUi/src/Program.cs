@@ -56,7 +56,7 @@ internal static class Program
             return;
         }
 
-        Apartar(ejecutable);
+        var apartado = Apartar(ejecutable);
         var registro = new Registro();
         ResultadoDeDesinstalacion resultado;
         try
@@ -65,9 +65,14 @@ internal static class Program
         }
         catch (Exception ex)
         {
+            Restituir(apartado, ejecutable);
             MessageBox.Show($"La desinstalación no se completó: {ex.Message}\r\n\r\n{registro}", TituloDelDesinstalador,
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
+        }
+        if (!resultado.Exito)
+        {
+            Restituir(apartado, ejecutable);
         }
 
         var texto = new StringBuilder(resultado.Exito
@@ -90,15 +95,34 @@ internal static class Program
     /// Windows no deja borrar un programa en ejecución, pero sí moverlo dentro del mismo disco: este
     /// archivo sale de la carpeta que se va a borrar y queda en la carpeta temporal.
     /// </summary>
-    private static void Apartar(string ejecutable)
+    private static string? Apartar(string ejecutable)
     {
+        var apartado = Path.Combine(Path.GetTempPath(), $"{Path.GetFileNameWithoutExtension(ejecutable)}-{Guid.NewGuid():N}.exe");
         try
         {
-            File.Move(ejecutable, Path.Combine(Path.GetTempPath(), $"{Path.GetFileNameWithoutExtension(ejecutable)}-{Guid.NewGuid():N}.exe"));
+            File.Move(ejecutable, apartado);
+            return apartado;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // En otro disco que la carpeta temporal no se puede mover: el paso de borrar los archivos lo informa.
+            return null;
+        }
+    }
+
+    /// <summary>Si la desinstalación no terminó, el desinstalador vuelve a su lugar para poder intentarlo de nuevo.</summary>
+    private static void Restituir(string? apartado, string ejecutable)
+    {
+        try
+        {
+            if (apartado is not null && Directory.Exists(Path.GetDirectoryName(ejecutable)) && !File.Exists(ejecutable))
+            {
+                File.Move(apartado, ejecutable);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // Queda en la carpeta temporal; el mensaje de error que sigue dice qué falló.
         }
     }
 

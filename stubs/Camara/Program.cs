@@ -5,7 +5,7 @@
 // Cada camara del archivo de datos escucha en su propia direccion de loopback (el inventario las da solo por IP),
 // con su usuario, clave y, por canal, sus areas (con sus modos) y lineas. Para que fluyan eventos, quien prueba
 // arranca y termina la intrusion de un area o el cruce de una linea, sin autenticacion:
-//   curl -X POST 'http://127.0.0.11/prueba?canal=0&area=1&activo=true'    (activo=false la termina; linea=N para una linea)
+//   curl -d '' 'http://127.0.0.2/prueba?canal=0&area=1&activo=true'    (activo=false la termina; linea=N para una linea)
 // Uso: Camara [camaras.json]   (por defecto camaras.json en la carpeta actual).
 using System.Collections.Concurrent;
 using System.Net;
@@ -32,7 +32,9 @@ static async Task ServirAsync(JsonNode camara)
     var canales = camara["canales"]!.AsArray().ToDictionary(c => (int)c!["canal"]!);
     foreach (var (canal, c) in canales)
     {
-        foreach (var a in c!["areas"]!.AsArray()) estado[(canal, "DefinedArea", (int)a!["area"]!)] = false;
+        // Solo las areas en modo Intrusion tienen ese estado; las de otros modos no entran en alarma de intrusion.
+        foreach (var a in c!["areas"]!.AsArray().Where(a => a!["modos"]!.AsArray().Any(m => (string?)m == "Intrusion")))
+            estado[(canal, "DefinedArea", (int)a!["area"]!)] = false;
         foreach (var l in c["lineas"]!.AsArray()) estado[(canal, "Line", (int)l!)] = false;
     }
     Console.WriteLine($"Camara {ip}:80 ({string.Join(", ", estado.Keys.Select(k => $"canal {k.Item1} {k.Item2} {k.Item3}"))})");
@@ -40,28 +42,39 @@ static async Task ServirAsync(JsonNode camara)
     while (true)
     {
         var ctx = await escucha.GetContextAsync();
+        // Un pedido que falla (p. ej. el cliente ya cerro) no tiene que dejar muda a la camara.
+        try { Atender(ctx); }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {ip}: pedido descartado ({ex.Message})");
+            try { ctx.Response.Abort(); } catch (ObjectDisposedException) { }
+        }
+    }
+
+    void Atender(HttpListenerContext ctx)
+    {
         var q = ctx.Request.QueryString;
         var ruta = ctx.Request.Url!.AbsolutePath;
         int.TryParse(q["canal"] ?? q["Channel"], out var n);
         if (ctx.Request.HttpMethod == "POST" && ruta == "/prueba")
         {
             var clave = q["area"] is { } area ? (n, "DefinedArea", int.Parse(area)) : (n, "Line", int.Parse(q["linea"] ?? "0"));
-            if (!estado.ContainsKey(clave)) { Responder(ctx, 404, "text/plain", $"La camara no tiene {clave.Item2} {clave.Item3} en el canal {n}"); continue; }
+            if (!estado.ContainsKey(clave)) { Responder(ctx, 404, "text/plain", $"La camara no tiene {clave.Item2} {clave.Item3} en el canal {n}"); return; }
             estado[clave] = bool.Parse(q["activo"] ?? "true");
             Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {ip} canal {n} {clave.Item2} {clave.Item3}: {(estado[clave] ? "EN ALARMA" : "normal")}");
             Responder(ctx, 200, "text/plain", "OK");
-            continue;
+            return;
         }
         if (!Autorizado(ctx, camara, realm, nonce))
         {
             ctx.Response.AddHeader("WWW-Authenticate", $"Digest realm=\"{realm}\", nonce=\"{nonce}\", qop=\"auth\", algorithm=MD5");
             Responder(ctx, 401, "text/plain", "Unauthorized");
-            continue;
+            return;
         }
         if (ctx.Request.HttpMethod != "GET" || !canales.TryGetValue(n, out var datosDelCanal))
         {
             Responder(ctx, 400, "application/json", "{\"Response\":\"Fail\",\"Error\":{\"Code\":602,\"Details\":\"Invalid Channel or Method\"}}");
-            continue;
+            return;
         }
         switch (ruta, q["msubmenu"], q["action"])
         {

@@ -156,6 +156,8 @@ async Task RecibirEventoAsync(TcpClient cliente)
         while (!texto.ToString().Contains("</AnalyticsEvent>") && (leidos = await flujo.ReadAsync(bufer, limite.Token)) > 0)
             texto.Append(Encoding.UTF8.GetString(bufer, 0, leidos));
 
+        // Una conexion que se cierra sin mandar nada es una prueba de puerto (p. ej. la del instalador), no un evento.
+        if (texto.Length == 0) return;
         XNamespace ns = "urn:milestone-systems";
         var evento = XDocument.Parse(texto.ToString()).Root!;
         var cabecera = evento.Element(ns + "EventHeader")!;
