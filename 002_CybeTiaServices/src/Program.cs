@@ -68,11 +68,12 @@ builder.Services.AddSingleton(sp =>
 // El diagnóstico del administrador: a qué cámaras ya no se conecta el puente.
 builder.Services.AddSingleton<SaludDelPuente>();
 
-// El reinicio desde el panel: la salida la pide el ciclo de vida del host.
+// Reinicio y parada desde el panel: la parada la pide el ciclo de vida del host; el reinicio sale con codigo 1
+// (por defecto) para que la recuperacion del servicio de Windows lo vuelva a arrancar.
 builder.Services.AddSingleton(sp => new ReinicioDelServicio(
     sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<OpcionesPuente>>(),
     sp.GetRequiredService<ILogger<ReinicioDelServicio>>(),
-    salir: () => sp.GetRequiredService<IHostApplicationLifetime>().StopApplication()));
+    detener: () => sp.GetRequiredService<IHostApplicationLifetime>().StopApplication()));
 
 // La sesión del panel se valida contra Milestone.
 builder.Services.AddSingleton<IValidadorDeUsuario, ValidadorEnMilestone>();
