@@ -33,6 +33,8 @@ public static class ProbadorDeXProtect
             FileName = rutaDelSidecar,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
+            // Como el servicio: el asistente MIP escribe UTF-8, no el codepage de la consola.
+            StandardOutputEncoding = System.Text.Encoding.UTF8,
             UseShellExecute = false,
             CreateNoWindow = true,
             WorkingDirectory = Path.GetDirectoryName(rutaDelSidecar),
@@ -55,8 +57,10 @@ public static class ProbadorDeXProtect
         try
         {
             proceso.Start();
+            // Los dos canales a la vez, como el servicio: con stderr lleno el asistente se bloquea y stdout no termina.
+            var errores = proceso.StandardError.ReadToEndAsync(cts.Token);
             var salida = await proceso.StandardOutput.ReadToEndAsync(cts.Token);
-            await proceso.StandardError.ReadToEndAsync(cts.Token);
+            await errores;
             await proceso.WaitForExitAsync(cts.Token);
             return Interpretar(salida, opciones);
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Licenciamiento.Nucleo;
@@ -49,6 +50,8 @@ public sealed class ProcesoDeInstalacion
     private readonly string _carpetaDelPaquete;
     private readonly string _rutaDeLicencia;
     private readonly Func<string, ResultadoDeValidacion> _validarLicencia;
+    /// <summary>Cuándo se pidió el arranque; la verificación lee solo lo que el servicio escribió desde entonces.</summary>
+    private DateTime _servicioIniciadoA;
 
     public ProcesoDeInstalacion(
         IOperaciones ops,
@@ -417,7 +420,7 @@ public sealed class ProcesoDeInstalacion
         PrecargarArchivos(destino, registrar);
 
         // Logs written from this moment on are the ones attributed to this start attempt.
-        var iniciadoA = DateTime.Now;
+        var iniciadoA = _servicioIniciadoA = DateTime.Now;
         for (var intento = 1; ; intento++)
         {
             try
@@ -592,7 +595,7 @@ public sealed class ProcesoDeInstalacion
         var registro = "";
         for (var espera = TimeSpan.Zero; espera < EsperaDeInventario; espera += TimeSpan.FromSeconds(1))
         {
-            registro = LeerLogMasReciente(carpetaDeLogs);
+            registro = DesdeElArranque(LeerLogMasReciente(carpetaDeLogs), _servicioIniciadoA);
             // Any of these lines ends the wait early; otherwise the last read after 45 s is used.
             if (Regex.IsMatch(registro, @"Inventario: \d+ camaras|VMO61008|sufficient permissions|MipHelper devolvio error"))
             {
@@ -648,6 +651,14 @@ public sealed class ProcesoDeInstalacion
             registrar($"Tipos de evento analítico listos ({eventType.Groups[1].Value} creados, {eventType.Groups[2].Value} existentes).");
         }
     }
+
+    /// <summary>
+    /// Las líneas del registro escritas desde <paramref name="desde"/>, con la holgura de 2 s de la licencia: el
+    /// registro es diario y guarda el inventario de arranques anteriores. Las líneas sin hora (una excepción) quedan.
+    /// </summary>
+    internal static string DesdeElArranque(string registro, DateTime desde) => string.Join("\n", registro.Split('\n').Where(l =>
+        !(l.Length >= 23 && DateTime.TryParseExact(l.Substring(0, 23), "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture,
+            DateTimeStyles.None, out var momento) && momento < desde.AddSeconds(-2))));
 
     /// <summary>
     /// Lee el registro más reciente aunque el servicio lo tenga abierto para

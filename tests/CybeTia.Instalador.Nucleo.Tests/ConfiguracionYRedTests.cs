@@ -66,6 +66,27 @@ public sealed class ConfiguracionYRedTests
     }
 
     [Fact]
+    public async Task LaPruebaLeeElResultadoAunqueElAsistenteMipLleneStderr()
+    {
+        // Un asistente MIP que escribe más avisos por stderr de los que entran en el búfer de la tubería.
+        var carpeta = Directory.CreateTempSubdirectory("miphelper-").FullName;
+        var sidecar = Path.Combine(carpeta, "MipHelper.exe");
+        File.WriteAllText(sidecar, "#!/bin/sh\nhead -c 200000 /dev/zero >&2\necho '{\"hardware\":[{\"camaras\":[1]}]}'\n");
+        File.SetUnixFileMode(sidecar, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        try
+        {
+            var r = await ProbadorDeXProtect.ProbarAsync(sidecar,
+                new OpcionesDeInstalacion { UriDelVms = "http://vms", UsuarioDelVms = "op" }, TimeSpan.FromSeconds(5));
+
+            Assert.Equal((true, 1), (r.Conecto, r.Hardware));
+        }
+        finally
+        {
+            Directory.Delete(carpeta, recursive: true);
+        }
+    }
+
+    [Fact]
     public void LasDireccionesVanDeLaEthernetFisicaConGatewayALosNombres()
     {
         InterfazDeRed[] interfaces =

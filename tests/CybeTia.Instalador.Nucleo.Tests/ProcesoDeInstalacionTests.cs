@@ -80,6 +80,25 @@ public sealed class ProcesoDeInstalacionTests : IDisposable
     }
 
     [Fact]
+    public void LaVerificacionLeeSoloLoQueElServicioEscribioDesdeEsteArranque()
+    {
+        // El registro es diario: una reinstalación del mismo día encuentra el inventario del arranque anterior.
+        var registro = EnDestino(Path.Combine("logs", "hzb-.log"));
+        Directory.CreateDirectory(EnDestino("logs"));
+        File.WriteAllText(registro, $"{DateTime.Now.AddHours(-1):yyyy-MM-dd HH:mm:ss.fff zzz} [INF] Inventario: 5 camaras\n");
+        var ops = new OperacionesDePrueba(EstadoDeServicio.NoInstalado)
+        {
+            AlIniciar = () => File.AppendAllText(registro, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff zzz} [ERR] MipHelper devolvio error: clave rechazada\n"),
+        };
+
+        var r = Instalar(ops);
+
+        Assert.True(r.Exito, r.Error);
+        Assert.Null(r.CamarasDetectadas);
+        Assert.Contains("clave rechazada", Assert.Single(r.Avisos));
+    }
+
+    [Fact]
     public void LaPrimeraFallaDetieneLaInstalacionYNombraSuPaso()
     {
         var ops = new OperacionesDePrueba(EstadoDeServicio.NoInstalado) { FallarEn = nameof(IOperaciones.CrearServicio) };
