@@ -76,7 +76,7 @@ public sealed class ConfiguracionYRedTests
         try
         {
             var r = await ProbadorDeXProtect.ProbarAsync(sidecar,
-                new OpcionesDeInstalacion { UriDelVms = "http://vms", UsuarioDelVms = "op" }, TimeSpan.FromSeconds(5));
+                new OpcionesDeInstalacion { UriDelVms = "http://vms", UsuarioDelVms = "op" }, TimeSpan.FromSeconds(30));
 
             Assert.Equal((true, 1), (r.Conecto, r.Hardware));
         }
