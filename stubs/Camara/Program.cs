@@ -1,4 +1,4 @@
-// Stand-in de las camaras Elmebex (Hanwha/Wisenet) que sigue el puente: SUNAPI por HTTP en el puerto 80, con
+// Stand-in de las camaras Elmebex que sigue el puente: SUNAPI por HTTP en el puerto 80, con
 // autenticacion Digest (MD5, qop=auth), lo que lee SunapiClient:
 //   GET /stw-cgi/eventsources.cgi?msubmenu=videoanalysis2&action=view&Channel=N   reglas de analitica (JSON)
 //   GET /stw-cgi/eventstatus.cgi?msubmenu=eventstatus&action=check&Channel=N      estado de areas y lineas (texto)
