@@ -19,7 +19,6 @@
 // </AnalyticsEvent> o hasta el cierre, trae el mismo ID. Cualquier otra respuesta (p. ej. <Error>),
 // un cierre sin respuesta o 10 s sin ella es un rechazo. Si el Event Server rechaza la conexion, el
 // envio se pausa 30 s (EnPausa, PausadoHasta) y los eventos de ese lapso se descartan.
-using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
@@ -154,7 +153,5 @@ public sealed class AnalyticsEventSink : IEventSink
     // Como ValidadorEnMilestone: un Event Server en este mismo equipo suele tener certificado propio.
     private bool AceptarCertificado(object remitente, System.Security.Cryptography.X509Certificates.X509Certificate? certificado,
         System.Security.Cryptography.X509Certificates.X509Chain? cadena, SslPolicyErrors errores) =>
-        errores == SslPolicyErrors.None
-        || _cfg.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase)
-        || (IPAddress.TryParse(_cfg.Host, out var ip) && IPAddress.IsLoopback(ip));
+        errores == SslPolicyErrors.None || new UriBuilder("tcp", _cfg.Host).Uri.IsLoopback;
 }

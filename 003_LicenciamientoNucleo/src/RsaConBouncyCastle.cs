@@ -53,14 +53,6 @@ internal sealed class RsaConBouncyCastle : RSA
         return sha.ComputeHash(data, offset, count);
     }
 
-    protected override byte[] HashData(System.IO.Stream data, HashAlgorithmName hashAlgorithm)
-    {
-        if (hashAlgorithm != HashAlgorithmName.SHA256)
-            throw new CryptographicException($"Hash no admitido: {hashAlgorithm.Name}.");
-        using var sha = SHA256.Create();
-        return sha.ComputeHash(data);
-    }
-
     public override bool VerifyHash(byte[] hash, byte[] signature, HashAlgorithmName hashAlgorithm, RSASignaturePadding padding)
     {
         if (_clave is null || hashAlgorithm != HashAlgorithmName.SHA256 || padding != RSASignaturePadding.Pss)
@@ -74,14 +66,5 @@ internal sealed class RsaConBouncyCastle : RSA
         try { return firmante.VerifySignature(signature); }
         catch (CryptoException) { return false; }
     }
-
-    public override byte[] SignHash(byte[] hash, HashAlgorithmName hashAlgorithm, RSASignaturePadding padding) =>
-        throw new CryptographicException("Solo hay una clave publica cargada.");
-
-    public override byte[] Encrypt(byte[] data, RSAEncryptionPadding padding) =>
-        throw new CryptographicException("Esta clave solo verifica firmas.");
-
-    public override byte[] Decrypt(byte[] data, RSAEncryptionPadding padding) =>
-        throw new CryptographicException("Esta clave solo verifica firmas.");
 }
 #endif
