@@ -320,8 +320,11 @@ public sealed class ProcesoDeInstalacion
     {
         var destinoDeLicencia = Path.Combine(destino, "licencia.lic");
         // Validation runs on the copied file, so a copy that is damaged or refused fails this
-        // step.
-        File.Copy(_rutaDeLicencia, destinoDeLicencia, overwrite: true);
+        // step. The licence kept by a previous installation is validated where it is.
+        if (!string.Equals(Path.GetFullPath(_rutaDeLicencia), Path.GetFullPath(destinoDeLicencia), StringComparison.OrdinalIgnoreCase))
+        {
+            File.Copy(_rutaDeLicencia, destinoDeLicencia, overwrite: true);
+        }
 
         var resultado = _validarLicencia(destinoDeLicencia);
         if (!resultado.EsValida)

@@ -1,5 +1,6 @@
-// Comun a las dos paginas del panel. Toda peticion lleva el encabezado X-HZB (sin el, el servicio rechaza
-// un POST) y un error devuelve el texto que manda el servicio: {"error": ...} o el motivo en texto plano.
+// Del panel (index.html; login.html no lo carga: sin sesión el servicio no lo entrega). Toda peticion lleva el
+// encabezado X-HZB (sin el, el servicio rechaza un POST) y un error devuelve el texto que manda el servicio: {"error": ...}
+// o el motivo en texto plano.
 async function pedir(url, cuerpo) {
   const op = { headers: { 'X-HZB': '1' }, credentials: 'same-origin' };
   if (cuerpo !== undefined) {

@@ -22,8 +22,8 @@ internal static class Program
         Application.SetCompatibleTextRenderingDefault(false);
 #endif
         var ejecutable = Application.ExecutablePath;
-        if (Path.GetFileName(ejecutable).Equals(Producto.ArchivoDelDesinstalador, StringComparison.OrdinalIgnoreCase) ||
-            args.Contains(OperacionesWindows.ArgumentoDeDesinstalacion, StringComparer.OrdinalIgnoreCase))
+        // Solo la copia que la instalación deja en la carpeta del producto desinstala, y solo esa carpeta.
+        if (Path.GetFileName(ejecutable).Equals(Producto.ArchivoDelDesinstalador, StringComparison.OrdinalIgnoreCase))
         {
             Desinstalar(ejecutable);
             return;

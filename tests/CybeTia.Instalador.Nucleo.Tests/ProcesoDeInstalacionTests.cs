@@ -27,10 +27,10 @@ public sealed class ProcesoDeInstalacionTests : IDisposable
     public void Dispose() => Directory.Delete(_raiz, recursive: true);
 
     /// <summary>Instala con una licencia firmada por <paramref name="firma"/> y verificada con la clave de la prueba.</summary>
-    private ResultadoDeInstalacion Instalar(OperacionesDePrueba ops, OpcionesDeInstalacion? opciones = null, RSA? firma = null)
+    private ResultadoDeInstalacion Instalar(OperacionesDePrueba ops, OpcionesDeInstalacion? opciones = null, RSA? firma = null, string? licencia = null)
     {
         opciones ??= new OpcionesDeInstalacion { RutaDeInstalacion = Destino };
-        var licencia = Path.Combine(_raiz, "licencia.lic");
+        licencia ??= Path.Combine(_raiz, "licencia.lic");
         File.WriteAllText(licencia, FormatoDeLicencia.Serializar(new Licencia
         {
             Cliente = "Cliente de prueba",
@@ -123,6 +123,19 @@ public sealed class ProcesoDeInstalacionTests : IDisposable
         Assert.StartsWith("Instalar la licencia: La licencia copiada no es válida (FirmaInvalida)", r.Error);
         Assert.Equal(2, _eventos[^1].Paso);
         Assert.DoesNotContain(ops.Llamadas, l => l.StartsWith("CrearServicio"));
+    }
+
+    [Fact]
+    public void UnaReinstalacionValidaLaLicenciaConservadaDondeEsta()
+    {
+        // La desinstalación conserva licencia.lic; la reinstalación la elige en la carpeta de destino.
+        Directory.CreateDirectory(Destino);
+        var licencia = EnDestino("licencia.lic");
+
+        var r = Instalar(new OperacionesDePrueba(EstadoDeServicio.NoInstalado), licencia: licencia);
+
+        Assert.True(r.Exito, r.Error);
+        Assert.True(new VerificadorDeLicencia(ClavePublica).Validar(licencia, Producto.ModuloDeLicencia).EsValida);
     }
 
     [Fact]
