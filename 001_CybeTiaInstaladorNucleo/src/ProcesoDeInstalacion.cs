@@ -246,8 +246,7 @@ public sealed class ProcesoDeInstalacion
             var enDestino = Path.Combine(destino, Producto.ArchivoDelDesinstalador);
             // When the installer is already running from the destination, copying it onto itself
             // is skipped.
-            if (!string.Equals(Path.GetFullPath(_opciones.EjecutableDelInstalador), Path.GetFullPath(enDestino),
-                StringComparison.OrdinalIgnoreCase))
+            if (!EsElMismoArchivo(_opciones.EjecutableDelInstalador, enDestino))
             {
                 File.Copy(_opciones.EjecutableDelInstalador, enDestino, overwrite: true);
             }
@@ -321,7 +320,7 @@ public sealed class ProcesoDeInstalacion
         var destinoDeLicencia = Path.Combine(destino, "licencia.lic");
         // Validation runs on the copied file, so a copy that is damaged or refused fails this
         // step. The licence kept by a previous installation is validated where it is.
-        if (!string.Equals(Path.GetFullPath(_rutaDeLicencia), Path.GetFullPath(destinoDeLicencia), StringComparison.OrdinalIgnoreCase))
+        if (!EsElMismoArchivo(_rutaDeLicencia, destinoDeLicencia))
         {
             File.Copy(_rutaDeLicencia, destinoDeLicencia, overwrite: true);
         }
@@ -334,6 +333,9 @@ public sealed class ProcesoDeInstalacion
         }
         registrar($"Licencia de '{resultado.Licencia?.Cliente}' instalada en {destinoDeLicencia}.");
     }
+
+    private static bool EsElMismoArchivo(string uno, string otro) =>
+        string.Equals(Path.GetFullPath(uno), Path.GetFullPath(otro), StringComparison.OrdinalIgnoreCase);
 
     private void Configurar(string destino, Action<string> registrar)
     {
