@@ -71,12 +71,13 @@ public static class CertificadoDelPanel
         // Reached on first run, name change, nearness to expiry or an unreadable key; every file
         // below is overwritten.
         var flamante = Crear(esperados, ahora);
+        // The PFX is restricted while still empty, so the key is never in a file that the folder's
+        // inherited permissions let others read.
+        File.WriteAllBytes(pfx, []);
+        RestringirAAdministradores(pfx);
         File.WriteAllBytes(pfx, flamante.Export(X509ContentType.Pfx));
         File.WriteAllBytes(Path.Combine(carpeta, ArchivoCer), flamante.Export(X509ContentType.Cert));
         File.WriteAllText(marcas, string.Join('\n', esperados));
-        // The PFX is restricted right after writing, while the certificate is reloaded from disk
-        // below.
-        RestringirAAdministradores(pfx);
 
         // Reloaded from the written bytes so the returned key goes through the same MachineKeySet
         // path as a reused one.

@@ -190,6 +190,7 @@ public sealed class GestorDePollers : BackgroundService
                 // The state is kept, marked Detenida with a timestamp, so LimpiarCamarasQuitadas
                 // can remove it after the retention period.
                 cts.Cancel();
+                cts.Dispose();
                 _pedidos.TryRemove(id, out _);
                 if (_estados.TryGetValue(id, out var e))
                 {

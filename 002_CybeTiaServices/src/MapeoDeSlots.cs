@@ -37,6 +37,7 @@ public sealed class MapeoDeSlots
     private readonly SemaphoreSlim _candado = new(1, 1);
     private List<AsignacionDeSlot> _asignaciones = new();
     private bool _cargado;
+    private Task _respaldoEnCurso = Task.CompletedTask;
 
     public MapeoDeSlots(IOptions<OpcionesMapeo> opciones, ILogger<MapeoDeSlots> log, RespaldoSql respaldo)
     {
@@ -52,24 +53,37 @@ public sealed class MapeoDeSlots
         ? _cfg.ArchivoDeEstado
         : Path.Combine(AppContext.BaseDirectory, _cfg.ArchivoDeEstado);
 
+    /// <summary>
+    /// Las lecturas recorren la lista bajo el candado, porque las escrituras la cambian bajo el mismo, y
+    /// devuelven una copia.
+    /// </summary>
     public async Task<IReadOnlyList<AsignacionDeSlot>> TodasAsync()
     {
         await AsegurarCargadoAsync();
-        return _asignaciones.AsReadOnly();
+        await _candado.WaitAsync();
+        try { return _asignaciones.ToList(); }
+        finally { _candado.Release(); }
     }
 
     public async Task<IReadOnlyList<AsignacionDeSlot>> DeCamaraAsync(string camaraId)
     {
         await AsegurarCargadoAsync();
-        return _asignaciones.Where(a => a.CamaraId == camaraId).ToList();
+        await _candado.WaitAsync();
+        try { return _asignaciones.Where(a => a.CamaraId == camaraId).ToList(); }
+        finally { _candado.Release(); }
     }
 
     /// <summary>Busca el slot donde se proyecta una zona o linea concreta de una camara.</summary>
     public async Task<AsignacionDeSlot?> ResolverAsync(string camaraId, EspacioDeIndices espacio, int indice)
     {
         await AsegurarCargadoAsync();
-        return _asignaciones.FirstOrDefault(a =>
-            a.CamaraId == camaraId && a.Espacio == espacio && a.IndiceEnCamara == indice);
+        await _candado.WaitAsync();
+        try
+        {
+            return _asignaciones.FirstOrDefault(a =>
+                a.CamaraId == camaraId && a.Espacio == espacio && a.IndiceEnCamara == indice);
+        }
+        finally { _candado.Release(); }
     }
 
     /// <summary>
@@ -254,6 +268,8 @@ public sealed class MapeoDeSlots
         if (_cargado) return;
         await _candado.WaitAsync();
         try { await CargarSinCandadoAsync(); }
+        // Already logged: a read sees the empty table until a later call manages to load it.
+        catch (Exception) { }
         finally { _candado.Release(); }
     }
 
@@ -288,10 +304,11 @@ public sealed class MapeoDeSlots
         }
         catch (Exception ex)
         {
-            // Any read or parse failure starts with an empty table, and _cargado is still set to
-            // true, so there is no retry; the next save overwrites the damaged file.
-            _log.LogError(ex, "No se pudo leer {Archivo}. Se arranca vacio, REVISAR.", Archivo);
+            // A read or parse failure leaves the table empty and not loaded, so the next call reads
+            // the file again; the exception reaches the writes, so none saves over the file or the backup.
+            _log.LogError(ex, "No se pudo leer {Archivo}. Se vuelve a intentar en la proxima operacion, REVISAR.", Archivo);
             _asignaciones = new();
+            throw;
         }
         _cargado = true;
     }
@@ -313,7 +330,7 @@ public sealed class MapeoDeSlots
         // while the backup is still running.
         var copia = _asignaciones.ToList();
         // The backup is not awaited: a slow or failing SQL neither delays nor breaks the save to
-        // disk.
-        _ = Task.Run(() => _respaldo.GuardarAsync(copia));
+        // disk. Each one waits for the previous, so the last snapshot saved is the last one written.
+        _respaldoEnCurso = _respaldoEnCurso.ContinueWith(_ => _respaldo.GuardarAsync(copia), TaskScheduler.Default).Unwrap();
     }
 }

@@ -136,8 +136,8 @@ public sealed class MipHelperClient : IInventario
 
     /// <summary>
     /// Pide al helper que deje creados los Analytics Event Types con los nombres dados.
-    /// Llamada best-effort: si falla no impide que el puente siga operando; aca solo se
-    /// resume el resultado en el log y se sigue.
+    /// Llamada best-effort: si falla no impide que el puente siga operando; aca se resume el
+    /// resultado en el log, y un error del helper pasa al que llama, que lo informa y sigue.
     /// </summary>
     public async Task AsegurarTiposDeEventoAsync(IEnumerable<string> nombres, CancellationToken ct)
     {
@@ -151,7 +151,9 @@ public sealed class MipHelperClient : IInventario
         if (json is null) return;
 
         using var doc = JsonDocument.Parse(json);
-        if (!doc.RootElement.TryGetProperty("tipos", out var tipos)) return;
+        // Sin "tipos" el helper respondio con su error: el que llama lo informa en el log y en la salud.
+        if (!doc.RootElement.TryGetProperty("tipos", out var tipos))
+            throw new InvalidOperationException(Texto(doc.RootElement, "error") ?? json);
 
         int creados = 0, existentes = 0, errores = 0;
         // Any state other than "creado" or "existente", including a missing one, is counted as an

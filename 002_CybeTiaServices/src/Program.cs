@@ -309,7 +309,7 @@ app.MapGet("/api/camaras", async (GestorDePollers g, MapeoDeSlots mapeo) =>
         zonasNuevasUltimaLectura = estado.ZonasNuevasUltimaLectura,
         canales = asignaciones.Where(a => a.CamaraId == estado.CamaraId).OrderBy(a => a.Espacio).ThenBy(a => a.Slot).Select(a => new {
             espacio = a.Espacio.ToString(), slot = a.Slot, indice = a.IndiceEnCamara, habilitada = a.Habilitada, vistaPorLaCamara = a.VistaEnLaCamara,
-            grupo = a.Grupo, nombre = a.NombreParaMostrar(estado.Nombre), nombreEnCamara = a.NombreAmigable, evento = a.TipoDeEvento(true), eventoDelGrupo = a.TipoDeEventoDeGrupo(true), eventoLibre = a.TipoDeEvento(true),
+            grupo = a.Grupo, nombre = a.NombreParaMostrar(estado.Nombre), nombreEnCamara = a.NombreAmigable, evento = a.TipoDeEvento(true), eventoDelGrupo = a.TipoDeEventoDeGrupo(true), eventoLibre = a.TipoDeEvento(false),
         }),
     });
 });

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.NetworkInformation;
 using Microsoft.AspNetCore.Http;
 
 namespace CybeTia.Services;
@@ -66,7 +67,7 @@ public static class ProteccionDelPanel
     }
 
     // El host dice que se pidio: localhost, una IP literal, el nombre de la maquina o su
-    // FQDN se aceptan; cualquier otro nombre se rechaza.
+    // FQDN (el nombre con el sufijo DNS del equipo) se aceptan; cualquier otro nombre se rechaza.
     internal static bool HostPropio(string? host, string nombreDelEquipo)
     {
         if (string.IsNullOrWhiteSpace(host)) return false;
@@ -74,7 +75,7 @@ public static class ProteccionDelPanel
         return nombre.Equals("localhost", StringComparison.OrdinalIgnoreCase)
             || IPAddress.TryParse(nombre, out _)
             || nombre.Equals(nombreDelEquipo, StringComparison.OrdinalIgnoreCase)
-            || nombre.StartsWith(nombreDelEquipo + ".", StringComparison.OrdinalIgnoreCase);
+            || nombre.Equals(nombreDelEquipo + "." + IPGlobalProperties.GetIPGlobalProperties().DomainName, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -169,7 +169,7 @@ public sealed class SaludDelPuente
             {
                 (string resumen, int progreso) = _fase switch
                 {
-                    FaseDeArranque.TiposDeEvento => ("Preparando los tipos de evento en XProtect", 5),
+                    FaseDeArranque.Preparando or FaseDeArranque.TiposDeEvento => ("Preparando los tipos de evento en XProtect", 5),
                     FaseDeArranque.Inventario => ("Leyendo el inventario de camaras de XProtect", 20),
                     _ => ($"Conectando camaras: {resueltas} de {total}", total == 0 ? 30 : 30 + (70 * resueltas / total)),
                 };

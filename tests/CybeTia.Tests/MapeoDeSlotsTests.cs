@@ -1,3 +1,4 @@
+using System.Text.Json;
 using CybeTia.Models;
 using CybeTia.Services;
 
@@ -31,6 +32,24 @@ public sealed class MapeoDeSlotsTests : IDisposable
         Assert.Equal(1, await SlotDe(segundo, "cam1", EspacioDeIndices.Linea, 2));
         Assert.Equal(1, await SlotDe(segundo, "cam2", EspacioDeIndices.Area, 2));
         Assert.False((await segundo.ResolverAsync("cam1", EspacioDeIndices.Area, 4))!.VistaEnLaCamara);
+    }
+
+    [Fact]
+    public async Task UnArchivoIlegibleNoSePisaYSeVuelveALeerEnLaOperacionSiguiente()
+    {
+        await _temporal.Nuevo().ReconciliarAsync("cam1", [Area(1), Area(2)]);
+        var guardado = File.ReadAllText(_temporal.Archivo);
+        File.WriteAllText(_temporal.Archivo, guardado[..(guardado.Length / 2)]);
+        var mapeo = _temporal.Nuevo();
+
+        await Assert.ThrowsAnyAsync<JsonException>(() => mapeo.ReconciliarAsync("cam1", [Area(2)]));
+        Assert.Equal(guardado[..(guardado.Length / 2)], File.ReadAllText(_temporal.Archivo));
+
+        // Reparado el archivo, la operacion siguiente lo lee y conserva los slots.
+        File.WriteAllText(_temporal.Archivo, guardado);
+        await mapeo.ReconciliarAsync("cam1", [Area(2)]);
+        Assert.Equal(2, await SlotDe(mapeo, "cam1", EspacioDeIndices.Area, 2));
+        Assert.Equal(1, await SlotDe(mapeo, "cam1", EspacioDeIndices.Area, 1));
     }
 
     [Fact]

@@ -7,8 +7,9 @@ public sealed class ProteccionDelPanelTests
 {
     [Theory]
     [InlineData("127.0.0.1", "127.0.0.1", "localhost", "GET", false, true, false, VeredictoDelPanel.Permitido)]
-    [InlineData("::ffff:10.1.2.3", "10.1.2.3", "SERVIDOR.dominio", "GET", false, true, false, VeredictoDelPanel.Permitido)]
+    [InlineData("::ffff:10.1.2.3", "10.1.2.3", "SERVIDOR", "GET", false, true, false, VeredictoDelPanel.Permitido)]
     [InlineData("127.0.0.1", "127.0.0.1", "panel.ejemplo.com", "GET", false, true, false, VeredictoDelPanel.HostNoPermitido)]
+    [InlineData("127.0.0.1", "127.0.0.1", "SERVIDOR.ejemplo.com", "GET", false, true, false, VeredictoDelPanel.HostNoPermitido)]
     [InlineData("127.0.0.1", "127.0.0.1", "localhost", "POST", false, true, false, VeredictoDelPanel.FaltaEncabezado)]
     [InlineData("10.1.2.4", "10.1.2.3", "10.1.2.3", "GET", false, true, true, VeredictoDelPanel.OtroEquipo)]
     [InlineData("10.1.2.4", "10.1.2.3", "panel.ejemplo.com", "GET", false, false, false, VeredictoDelPanel.RequiereLogin)]
