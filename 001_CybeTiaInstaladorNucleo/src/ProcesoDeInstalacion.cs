@@ -560,8 +560,8 @@ public sealed class ProcesoDeInstalacion
             if (ultimo is not null) mensaje += $" Licencia: {ultimo}";
         }
 
-        // Los últimos errores y advertencias del registro del servicio
-        var avisos = LeerLogMasReciente(Path.Combine(destino, "logs"))
+        // Los últimos errores y advertencias que el servicio escribió desde este arranque
+        var avisos = DesdeElArranque(LeerLogMasReciente(Path.Combine(destino, "logs")), desde)
             .Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Where(l => l.Contains("[ERR]") || l.Contains("[WRN]") || l.Contains("[FTL]"))
             .TakeLast(3)

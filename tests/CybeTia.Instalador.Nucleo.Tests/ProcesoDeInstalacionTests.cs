@@ -141,11 +141,15 @@ public sealed class ProcesoDeInstalacionTests : IDisposable
     [Fact]
     public void UnServicioQueNoArrancaSeReintentaYLuegoFalla()
     {
+        // En una reinstalación el registro trae los errores del arranque anterior, que no son de este.
+        Directory.CreateDirectory(EnDestino("logs"));
+        File.WriteAllText(EnDestino(Path.Combine("logs", "hzb-.log")), $"{DateTime.Now.AddHours(-1):yyyy-MM-dd HH:mm:ss.fff zzz} [ERR] MipHelper devolvio error: clave rechazada\n");
         var ops = new OperacionesDePrueba(EstadoDeServicio.NoInstalado) { FallarEn = nameof(IOperaciones.IniciarServicio) };
 
         var r = Instalar(ops);
 
         Assert.StartsWith("Iniciar el servicio: El servicio no arrancó tras 3 intentos. Causa informada por Windows: IniciarServicio falló", r.Error);
+        Assert.Contains("El servicio no llegó a escribir en su registro", r.Error);
         Assert.Equal(3, ops.Llamadas.Count(l => l.StartsWith("IniciarServicio")));
         // Entre intentos se cierra el proceso a medio arrancar.
         Assert.Equal(2, ops.Llamadas.Count(l => l == "CerrarProceso(CybeTia)"));
