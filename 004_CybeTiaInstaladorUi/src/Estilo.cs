@@ -153,7 +153,7 @@ internal static class Estilo
         {
             // UseShellExecute is required in .NET 8 to open a URI or a document with its
             // associated application; without it Start tries to run the text as an executable.
-            Process.Start(new ProcessStartInfo(destino) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(destino) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex)
         {

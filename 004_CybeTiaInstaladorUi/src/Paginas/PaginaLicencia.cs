@@ -150,9 +150,11 @@ internal sealed class PaginaLicencia : Pagina
         Estado.RutaDeLicencia = resultado.EsValida ? ruta : null;
         Estado.Licencia = resultado.EsValida ? resultado.Licencia : null;
 
-        // The result area is rebuilt from scratch on every load, so only one card is ever shown.
-        // Layout is suspended to avoid flicker while rows are removed and added.
+        // The result area is rebuilt from scratch on every load, so only one card is ever shown; the
+        // old card is disposed with its handles. Layout is suspended to avoid flicker while rows are
+        // removed and added.
         _resultado.SuspendLayout();
+        foreach (var anterior in _resultado.Controls.Cast<Control>().ToList()) anterior.Dispose();
         _resultado.Controls.Clear();
         _resultado.RowStyles.Clear();
         _resultado.RowCount = 0;

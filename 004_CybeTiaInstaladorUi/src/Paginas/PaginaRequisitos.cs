@@ -99,7 +99,8 @@ internal sealed class PaginaRequisitos : Pagina
     {
         _lista.SuspendLayout();
         // Rows and their styles are cleared too, so re-checks don't pile up rows from earlier
-        // runs.
+        // runs; the old rows are disposed with their handles.
+        foreach (var anterior in _lista.Controls.Cast<Control>().ToList()) anterior.Dispose();
         _lista.Controls.Clear();
         _lista.RowStyles.Clear();
         _lista.RowCount = 0;

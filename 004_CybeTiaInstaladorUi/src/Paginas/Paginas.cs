@@ -395,7 +395,7 @@ internal sealed class PaginaHuella : Pagina
                 SolicitudDeLicencia.EnlaceDeCorreo(Huella, Environment.MachineName, DateTimeOffset.Now).AbsoluteUri)
             {
                 UseShellExecute = true
-            });
+            })?.Dispose();
         }
         catch (Exception)
         {
