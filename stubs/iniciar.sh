@@ -10,7 +10,7 @@ destino="${DESTINO:-/tmp/cybetia-stubs}"
 mkdir -p "$destino"
 dotnet publish "$raiz/stubs/XProtect" -o "$destino/xprotect" -nologo -v q
 dotnet publish "$raiz/stubs/Camara" -o "$destino/camara" -nologo -v q
-dotnet publish "$raiz/002_CybeTiaServices/CybeTia.csproj" -o "$destino/servicio" -nologo -v q
+dotnet publish "$raiz/CybeTia.Services/CybeTia.csproj" -o "$destino/servicio" -nologo -v q
 dotnet publish "$raiz/stubs/MipHelper" -o "$destino/servicio/MipHelper" -nologo -v q
 cp "$raiz/stubs/appsettings.Stubs.json" "$destino/servicio/"
 # Los datos se copian una sola vez: los tipos de evento creados quedan para la corrida siguiente.
