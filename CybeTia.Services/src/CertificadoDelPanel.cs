@@ -38,13 +38,13 @@ public static class CertificadoDelPanel
             .Select(n => n.ToLowerInvariant()).Distinct().Order().ToArray();
 
         var pfx = Path.Combine(carpeta, ArchivoPfx);
-        var marcas = Path.Combine(carpeta, ArchivoNombres);
+        var archivoDeNombres = Path.Combine(carpeta, ArchivoNombres);
 
         // The certificate is reused only when both files exist; a missing names file forces a new
         // one even if the PFX is fine.
-        if (File.Exists(pfx) && File.Exists(marcas))
+        if (File.Exists(pfx) && File.Exists(archivoDeNombres))
         {
-            var guardados = File.ReadAllText(marcas).Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            var guardados = File.ReadAllText(archivoDeNombres).Split('\n', StringSplitOptions.RemoveEmptyEntries)
                 .Select(l => l.Trim());
             // Any added, removed or reordered name makes the sequences differ, so a new
             // certificate is issued with the current set.
@@ -77,7 +77,7 @@ public static class CertificadoDelPanel
         RestringirAAdministradores(pfx);
         File.WriteAllBytes(pfx, flamante.Export(X509ContentType.Pfx));
         File.WriteAllBytes(Path.Combine(carpeta, ArchivoCer), flamante.Export(X509ContentType.Cert));
-        File.WriteAllText(marcas, string.Join('\n', esperados));
+        File.WriteAllText(archivoDeNombres, string.Join('\n', esperados));
 
         // Reloaded from the written bytes so the returned key goes through the same MachineKeySet
         // path as a reused one.

@@ -8,7 +8,7 @@ namespace CybeTia.Services;
 
 /// <summary>
 /// Mantiene un poller por camara del inventario que lee el stream de eventos
-/// SUNAPI y traduce los disparos de zona a tipos de evento hacia Hub Local.
+/// SUNAPI y traduce los disparos de zona a tipos de evento hacia XProtect.
 /// </summary>
 public sealed class GestorDePollers : BackgroundService
 {
@@ -36,7 +36,7 @@ public sealed class GestorDePollers : BackgroundService
     private volatile IReadOnlyList<CarpetaDeVideo> _carpetas = Array.Empty<CarpetaDeVideo>();
 
     public GestorDePollers(
-        IInventario mip,
+        IInventario inventario,
         MapeoDeSlots mapeo,
         IEventSink sink,
         PuertaDeConexion puerta,
@@ -44,14 +44,14 @@ public sealed class GestorDePollers : BackgroundService
         ILogger<GestorDePollers> log,
         SaludDelPuente? salud = null)
     {
-        _inventario = mip;
+        _inventario = inventario;
         _mapeo = mapeo;
         _sink = sink;
         _puerta = puerta;
         _log = log;
         _cfg = opciones.Value;
         // Sin el (tests) se queda en una instancia propia
-        Salud = salud ?? new SaludDelPuente(null);
+        Salud = salud ?? new SaludDelPuente();
     }
 
     /// <summary>Estado de cada camara conocida.</summary>
@@ -84,7 +84,7 @@ public sealed class GestorDePollers : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
-        // Tambien sin inventario: son puramente de salida hacia Hub Local
+        // Tambien sin inventario: son puramente de salida hacia XProtect
         Salud.IniciarFase(FaseDeArranque.TiposDeEvento);
         try
         {
@@ -126,7 +126,7 @@ public sealed class GestorDePollers : BackgroundService
     }
 
     /// <summary>
-    /// Los tipos fijos que el puente asegura al arrancar (hacia Hub Local).
+    /// Los tipos fijos que el puente asegura al arrancar (hacia XProtect).
     /// </summary>
     private async Task AsegurarTiposAsync(CancellationToken ct)
     {
@@ -497,7 +497,7 @@ public sealed class GestorDePollers : BackgroundService
 
         if (asignacion is null)
         {
-            // Zona sin slot: se registra en el panel y no se envia a HL
+            // Zona sin slot: se registra en el panel y no se envia a XProtect
             RegistrarActividad(camara, espacio, evento, "(sin asignar)", "sin-asignar");
             return;
         }
@@ -519,9 +519,9 @@ public sealed class GestorDePollers : BackgroundService
         {
             // The key starts with the camera id and a separator, which lets cleanup remove it by
             // prefix.
-            var aclave = $"{camara.CamaraId}|{evento.Deteccion}|{evento.IndiceEnCamara}";
+            var claveAntiRebote = $"{camara.CamaraId}|{evento.Deteccion}|{evento.IndiceEnCamara}";
             var ahora = DateTimeOffset.UtcNow;
-            if (_ultimoDisparo.TryGetValue(aclave, out var ultimo) &&
+            if (_ultimoDisparo.TryGetValue(claveAntiRebote, out var ultimo) &&
                 (ahora - ultimo).TotalMilliseconds < _cfg.MsAntiRebote)
             {
                 RegistrarActividad(camara, espacio, evento, tipo, "rebote", asignacion.Grupo);
@@ -530,7 +530,7 @@ public sealed class GestorDePollers : BackgroundService
             // Only starts update the timestamp, so ends are never debounced. A bounced start does
             // not move the timestamp, which keeps the window anchored at the last start that was
             // sent.
-            _ultimoDisparo[aclave] = ahora;
+            _ultimoDisparo[claveAntiRebote] = ahora;
         }
 
         // Fusion en el agrupador: la senal de grupo es un OR a nivel de puente
@@ -539,20 +539,20 @@ public sealed class GestorDePollers : BackgroundService
         bool grupoRetenido = false;
         if (asignacion.Grupo is int grupoN)
         {
-            var activosCamara = _activosPorGrupo.GetOrAdd($"{camara.CamaraId}|{grupoN}", _ => new HashSet<string>());
-            var aclaveZona = $"{evento.Deteccion.Espacio()}|{evento.IndiceEnCamara}";
-            bool seguirabiertas;
+            var activosDelGrupo = _activosPorGrupo.GetOrAdd($"{camara.CamaraId}|{grupoN}", _ => new HashSet<string>());
+            var claveDeZona = $"{evento.Deteccion.Espacio()}|{evento.IndiceEnCamara}";
+            bool siguenAbiertas;
             // The HashSet is not thread-safe, and several events for the same group can be
             // processed concurrently.
-            lock (activosCamara)
+            lock (activosDelGrupo)
             {
-                if (evento.Activo) activosCamara.Add(aclaveZona);
-                else activosCamara.Remove(aclaveZona);
-                seguirabiertas = activosCamara.Count > 0;
+                if (evento.Activo) activosDelGrupo.Add(claveDeZona);
+                else activosDelGrupo.Remove(claveDeZona);
+                siguenAbiertas = activosDelGrupo.Count > 0;
             }
             // The group goes low only when its last active zone ends. An earlier end sends only
             // the zone's own type.
-            if (!evento.Activo && seguirabiertas)
+            if (!evento.Activo && siguenAbiertas)
                 grupoRetenido = true; // el OR sigue en alto: el grupo no baja
             else
                 tipoDeGrupo = asignacion.TipoDeEventoDeGrupo(evento.Activo);
@@ -649,13 +649,13 @@ public sealed class GestorDePollers : BackgroundService
     /// </summary>
     public void CambioDeGrupo(string camaraId, EspacioDeIndices espacio, int indice)
     {
-        var aclave = $"{espacio}|{indice}";
+        var claveDeZona = $"{espacio}|{indice}";
         foreach (var (clave, activos) in _activosPorGrupo)
         {
             if (!clave.StartsWith(camaraId + "|", StringComparison.Ordinal)) continue;
             // The zone is removed from every group of the camera because its previous group is not
             // known here.
-            lock (activos) activos.Remove(aclave);
+            lock (activos) activos.Remove(claveDeZona);
         }
     }
 

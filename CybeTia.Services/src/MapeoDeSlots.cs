@@ -16,7 +16,7 @@ namespace CybeTia.Services;
 /// </para>
 /// <para>
 /// El JSON obliga a hilar fino: los slots no pueden moverse de un arranque al siguiente o
-/// el evento del Keep ira a parar a la zona equivocada.
+/// el evento de XProtect ira a parar a la zona equivocada.
 /// </para>
 /// </remarks>
 public sealed class MapeoDeSlots
@@ -199,7 +199,7 @@ public sealed class MapeoDeSlots
         // Checked before taking the lock, so an invalid group fails without loading or writing
         // anything.
         if (grupo is { } g && (g < 1 || g > 5))
-            throw new ArgumentOutOfRangeException(nameof(grupo), $"El grupo debe estar entre 1 y {5}.");
+            throw new ArgumentOutOfRangeException(nameof(grupo), "El grupo debe estar entre 1 y 5.");
 
         await _candado.WaitAsync();
         try

@@ -9,7 +9,7 @@ using Microsoft.Extensions.Options;
 namespace CybeTia.Services;
 
 /// <summary>
-/// Habla con mip-helper.exe, el sidecar .NET Framework que lleva adentro el SDK de
+/// Habla con MipHelper.exe, el sidecar .NET Framework que lleva adentro el SDK de
 /// Milestone. Dos motivos para que el inventario vaya por un proceso aparte en vez de por
 /// una DLL referenciada:
 ///   * el SDK de MIP es net48 y el puente es net8.0; mezclarlos en un proyecto es invivible.
@@ -60,9 +60,9 @@ public sealed class MipHelperClient : IInventario
         }
         // Sin bloque de grupos (sidecar viejo, o el SDK tiro en el paso de las carpetas) no
         // se pisa lo leido antes: un panel sin la lista de carpetas es molesto pero usable.
-        var e = Texto(raiz, "errorGrupos");
-        if (!string.IsNullOrEmpty(e))
-            _log.LogWarning("No se pudieron leer las carpetas de video de Milestone ({Motivo}); se usa la ultima lectura.", e);
+        var errorGrupos = Texto(raiz, "errorGrupos");
+        if (!string.IsNullOrEmpty(errorGrupos))
+            _log.LogWarning("No se pudieron leer las carpetas de video de Milestone ({Motivo}); se usa la ultima lectura.", errorGrupos);
     }
 
     public async Task<IReadOnlyList<CamaraElmebex>?> ObtenerCamarasElmebexAsync(CancellationToken ct)

@@ -115,7 +115,7 @@ app.Use(async (HttpContext contexto, Func<Task> siguiente) =>
         contexto.Connection.LocalIpAddress,
         contexto.Request.Host.Host,
         contexto.Request.Method,
-        contexto.Request.Headers.ContainsKey("X-HZB"),
+        contexto.Request.Headers.ContainsKey(ProteccionDelPanel.Encabezado),
         app.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<OpcionesPanel>>().Value.SoloLocal,
         System.Environment.MachineName,
         sesiones.UsuarioDe(token) is not null);
@@ -202,7 +202,7 @@ app.MapPost("/api/login", async (CredencialesDelPanel c, SesionesDelPanel sesion
 // El certificado que firmó el panel, para que cada navegador pueda confiar en él.
 app.MapGet("/certificado.cer", () =>
 {
-    var ruta = Path.Combine(AppContext.BaseDirectory, "certificado-panel.cer");
+    var ruta = Path.Combine(AppContext.BaseDirectory, CertificadoDelPanel.ArchivoCer);
     // The file is read in full on every request. The endpoint returns 404 until the certificate
     // file exists.
     return File.Exists(ruta) ? Results.File(File.ReadAllBytes(ruta), "application/x-x509-ca-cert", "certificado-panel-elmebex.cer") : Results.NotFound();
@@ -232,18 +232,18 @@ app.MapGet("/api/salud", (GestorDePollers g, AnalyticsEventSink sink,
 {
     // The pause state comes from the sink and is combined with the per-camera states into a single
     // snapshot.
-    var s = g.Salud.Instantanea(g.Estados, eventServerEnPausa: sink.EnPausa, pausadoHasta: sink.PausadoHasta);
+    var instantanea = g.Salud.Instantanea(g.Estados, eventServerEnPausa: sink.EnPausa, pausadoHasta: sink.PausadoHasta);
     var servidores = EstadosDeServidores.Armar(g.Salud, sink, mip.Value, evt.Value, DateTimeOffset.UtcNow);
     return new
     {
-        nivel = s.Nivel,
-        resumen = s.Resumen,
-        fase = s.Fase,
-        progreso = s.Progreso,
-        camarasTotal = s.CamarasTotal,
-        camarasEnLinea = s.CamarasEnLinea,
-        problemas = s.Problemas,
-        momento = s.Momento,
+        nivel = instantanea.Nivel,
+        resumen = instantanea.Resumen,
+        fase = instantanea.Fase,
+        progreso = instantanea.Progreso,
+        camarasTotal = instantanea.CamarasTotal,
+        camarasEnLinea = instantanea.CamarasEnLinea,
+        problemas = instantanea.Problemas,
+        momento = instantanea.Momento,
         version = VersionDelServicio.Texto,
         servidores,
     };
@@ -292,8 +292,7 @@ app.MapGet("/api/bitacora", (GestorDePollers g) => g.Bitacora.Reverse());
 app.MapGet("/api/camaras", async (GestorDePollers g, MapeoDeSlots mapeo) =>
 {
     // Las asignaciones se leen una sola vez y se reparten por cámara.
-    var todas = await mapeo.TodasAsync();
-    var asignaciones = todas;
+    var asignaciones = await mapeo.TodasAsync();
     return g.Estados.OrderBy(e => e.Nombre).Select(estado => new
     {
         camaraId = estado.CamaraId,

@@ -16,12 +16,12 @@ namespace CybeTia.Services;
 public static class ProteccionDelPanel
 {
     /// <summary>
-    /// El precalentador de la pagina le pone este encabezado a todo POST. No lo arma el
+    /// El script de la pagina le pone este encabezado a todo POST. No lo arma el
     /// <em>form</em> de un tercero sin script, que es el envio cruzado clasico: por ahi un POST
     /// no lleva encabezados propios. Un navegador no pone un encabezado custom en un envio
     /// cruzado salvo como respuesta a un preflight, y este servicio no responde preflight
     /// CORS, asi que el pedido de un sitio ajeno no llega al endpoint. Lo arman <em>fetch</em>
-    /// y xhr de mismo origen, que es lo que usa el precalentador.
+    /// y xhr de mismo origen, que es lo que usa el script.
     /// </summary>
     public const string Encabezado = "X-HZB";
 
@@ -37,7 +37,7 @@ public static class ProteccionDelPanel
         }
         else
         {
-            // Si solo_local está prendido, se rechaza todo lo que no venga del propio
+            // Si SoloLocal está prendido, se rechaza todo lo que no venga del propio
             // equipo. Si está apagado, se pide login.
             if (soloLocal) return VeredictoDelPanel.OtroEquipo;
             // A session is only asked of remote requests; a local request is never asked to log

@@ -5,9 +5,8 @@ using Microsoft.Extensions.Options;
 namespace CybeTia.Services;
 
 /// <summary>
-/// Copia de seguridad de las asignaciones del puente en SQL Server
-/// (PROP-0001 fase 18): el mapeo-slots.json sigue siendo la fuente de
-/// verdad de las revisiones 1..6, y el mismo contenido se guarda en la
+/// Copia de seguridad de las asignaciones del puente en SQL Server:
+/// el mapeo-slots.json sigue siendo la fuente de verdad, y el mismo contenido se guarda en la
 /// tabla <c>AsignacionesDeSlot</c> de la base <c>CybeTia</c>. Si
 /// al arrancar no hay fichero local pero SI hay tabla, se rehidrata el
 /// fichero (recuperacion ante disco destruido). Todo es best-effort: con
@@ -110,8 +109,8 @@ public sealed class RespaldoSql
                     await db.OpenAsync(ct);
                     await using var tabla = db.CreateCommand();
                     // CREATE TABLE guardado por sys.tables y la columna nueva
-                    // por COL_LENGTH: asi un asistente instalado antes de la
-                    // rev.7 (tabla vieja, sin Grupo) se actualiza de arrastre.
+                    // por COL_LENGTH: asi una instalacion anterior
+                    // (tabla vieja, sin Grupo) se actualiza de arrastre.
                     tabla.CommandText =
                         "IF NOT EXISTS (SELECT 1 FROM sys.tables WHERE name = 'AsignacionesDeSlot')\n" +
                         "CREATE TABLE AsignacionesDeSlot (\n" +

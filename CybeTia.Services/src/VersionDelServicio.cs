@@ -8,9 +8,9 @@ namespace CybeTia.Services;
 /// </summary>
 public static class VersionDelServicio
 {
-    public static string Texto { get; } = Bajo();
+    public static string Texto { get; } = DelEnsamblado();
 
-    private static string Bajo()
+    private static string DelEnsamblado()
     {
         var v = Assembly.GetExecutingAssembly().GetName().Version;
         // A version without a third number gives Build -1, so Math.Max shows 0: 1.2 becomes
