@@ -151,8 +151,8 @@ public static class ConfiguradorDeAppsettings
         }
 
         if (raiz["Urls"]?.GetValue<string>() is { } urls
-            && urls.Split(';')[0].Replace("0.0.0.0", "localhost").Replace("+", "localhost").Replace("*", "localhost") is var defectoHttps
-            && Uri.TryCreate(defectoHttps, UriKind.Absolute, out var puntoDeEscucha)
+            && urls.Split(';')[0].Replace("0.0.0.0", "localhost").Replace("+", "localhost").Replace("*", "localhost") is var primeraUrl
+            && Uri.TryCreate(primeraUrl, UriKind.Absolute, out var puntoDeEscucha)
             && puntoDeEscucha.Port > 0)
         {
             opciones.PuertoDelPanel = puntoDeEscucha.Port;
@@ -160,7 +160,7 @@ public static class ConfiguradorDeAppsettings
 
         // The flag is only ever set to true here; a true or unreadable SoloLocal leaves the
         // caller's value unchanged.
-        if (raiz["Panel"]?["SoloLocal"] is JsonValue { } soloLocal
+        if (raiz["Panel"]?["SoloLocal"] is JsonValue soloLocal
             && soloLocal.TryGetValue<bool>(out var soloLocalActivo)
             && !soloLocalActivo)
         {

@@ -14,7 +14,7 @@ public static class InstalacionExistente
     /// </summary>
     public static bool Precargar(OpcionesDeInstalacion opciones)
     {
-        var appsettings = Path.Combine(opciones.RutaDeInstalacion, "appsettings.json");
+        var appsettings = Path.Combine(opciones.RutaDeInstalacion, ProcesoDeInstalacion.ArchivoDeConfiguracion);
         // A missing file means a fresh install; the options keep their defaults.
         if (!File.Exists(appsettings))
         {

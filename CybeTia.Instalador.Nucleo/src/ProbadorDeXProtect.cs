@@ -24,9 +24,9 @@ public static class ProbadorDeXProtect
         string rutaDelSidecar, OpcionesDeInstalacion opciones, TimeSpan limite, CancellationToken ct = default)
     {
         // Un usuario de Windows no usa el asistente MIP: se prueba de otra forma y acá no se toca.
-        if (!opciones.UsaUsuarioBasico) return new ResultadoDePrueba(false, "Esta prueba es para un usuario básico de Milestone.", 0, 0);
+        if (!opciones.UsaUsuarioBasico) return new ResultadoDePrueba(false, "Esta prueba es para un usuario básico de Milestone.");
         if (!File.Exists(rutaDelSidecar))
-            return new ResultadoDePrueba(false, $"No se encontró el programa de prueba en {rutaDelSidecar}.", 0, 0);
+            return new ResultadoDePrueba(false, $"No se encontró el programa de prueba en {rutaDelSidecar}.");
 
         var info = new ProcessStartInfo
         {
@@ -68,32 +68,32 @@ public static class ProbadorDeXProtect
         {
             try { if (!proceso.HasExited) proceso.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
             return ct.IsCancellationRequested
-                ? new ResultadoDePrueba(false, "Prueba cancelada.", 0, 0)
+                ? new ResultadoDePrueba(false, "Prueba cancelada.")
                 : new ResultadoDePrueba(false,
                     $"XProtect no respondió en {(int)limite.TotalSeconds} s. Revisá la dirección del VMS " +
-                    "y que el Management Server esté en ejecución.", 0, 0);
+                    "y que el Management Server esté en ejecución.");
         }
         catch (Exception ex)
         {
-            return new ResultadoDePrueba(false, $"No se pudo ejecutar la prueba: {ex.Message}", 0, 0);
+            return new ResultadoDePrueba(false, $"No se pudo ejecutar la prueba: {ex.Message}");
         }
     }
 
     // Convierte el JSON del asistente MIP en un mensaje que sirva a quien está instalando.
-    internal static ResultadoDePrueba Interpretar(string salida, OpcionesDeInstalacion o)
+    internal static ResultadoDePrueba Interpretar(string salida, OpcionesDeInstalacion opciones)
     {
         var json = salida.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith('{'));
-        if (json is null) return new ResultadoDePrueba(false, "La prueba no devolvió ningún resultado. Revisá la dirección del VMS.", 0, 0);
+        if (json is null) return new ResultadoDePrueba(false, "La prueba no devolvió ningún resultado. Revisá la dirección del VMS.");
 
         JsonElement raiz;
         try { raiz = JsonDocument.Parse(json).RootElement; }
-        catch (JsonException) { return new ResultadoDePrueba(false, "La prueba devolvió un resultado ilegible.", 0, 0); }
+        catch (JsonException) { return new ResultadoDePrueba(false, "La prueba devolvió un resultado ilegible."); }
 
         if (raiz.TryGetProperty("error", out var errorEl))
         {
             var error = errorEl.GetString() ?? "";
             var tipo = raiz.TryGetProperty("tipo", out var t) ? t.GetString() ?? "" : "";
-            return new ResultadoDePrueba(false, Traducir(error, tipo, o), 0, 0);
+            return new ResultadoDePrueba(false, Traducir(error, tipo, opciones));
         }
 
         // El inventario en sí. Si el usuario no tiene permisos, XProtect entrega un inventario vacío sin error:
@@ -110,12 +110,12 @@ public static class ProbadorDeXProtect
         if (cantidadHardware == 0)
             return new ResultadoDePrueba(true,
                 "Conectó, pero no ve ningún hardware Elmebex. Si en Management Client sí hay, el usuario " +
-                "no tiene permisos para verlo: tiene que estar en el rol Administrators.", 0, 0);
+                "no tiene permisos para verlo: tiene que estar en el rol Administrators.");
 
         return new ResultadoDePrueba(true, $"Conexión correcta: {cantidadHardware} hardware Elmebex y {camaras} cámaras visibles.", cantidadHardware, camaras);
     }
 
-    private static string Traducir(string error, string tipo, OpcionesDeInstalacion o)
+    private static string Traducir(string error, string tipo, OpcionesDeInstalacion opciones)
     {
         // El caso que más confunde: conectó bien, pero el usuario no puede.
         if (error.Contains("VMO61008") || error.Contains("sufficient permissions"))
@@ -125,9 +125,9 @@ public static class ProbadorDeXProtect
         if (tipo.Contains("ServerNotFound", StringComparison.OrdinalIgnoreCase)
             || error.Contains("ServerNotFound", StringComparison.OrdinalIgnoreCase)
             || error.Contains("No se pudo iniciar sesion", StringComparison.OrdinalIgnoreCase))
-            return o.PermitirHttp
-                ? $"No se pudo iniciar sesión en {o.UriDelVms}. Revisá que la dirección sea correcta, que el Management Server esté en ejecución y, si es https, que su certificado sea confiable en este equipo."
-                : $"No se pudo iniciar sesión en {o.UriDelVms}. Si la dirección es http, o el https no tiene un certificado confiable en este equipo, marcá «Permitir conexión sin cifrar (http)»; si no, revisá la dirección.";
+            return opciones.PermitirHttp
+                ? $"No se pudo iniciar sesión en {opciones.UriDelVms}. Revisá que la dirección sea correcta, que el Management Server esté en ejecución y, si es https, que su certificado sea confiable en este equipo."
+                : $"No se pudo iniciar sesión en {opciones.UriDelVms}. Si la dirección es http, o el https no tiene un certificado confiable en este equipo, marcá «Permitir conexión sin cifrar (http)»; si no, revisá la dirección.";
 
         // Credenciales rechazadas: tiene que ser un usuario básico, sin dominio.
         if (error.Contains("credentials", StringComparison.OrdinalIgnoreCase) && error.Contains("invalid", StringComparison.OrdinalIgnoreCase))

@@ -33,8 +33,8 @@ public sealed class ProcesoDeDesinstalacion
     public static bool EsDato(string rutaRelativa)
     {
         var r = rutaRelativa.Replace('\\', '/');
-        return r.StartsWith("appsettings.json", StringComparison.OrdinalIgnoreCase)
-            || r.StartsWith("mapeo-slots.json", StringComparison.OrdinalIgnoreCase)
+        return r.StartsWith(ProcesoDeInstalacion.ArchivoDeConfiguracion, StringComparison.OrdinalIgnoreCase)
+            || r.StartsWith(ProcesoDeInstalacion.ArchivoDeMapeo, StringComparison.OrdinalIgnoreCase)
             || r.Equals("licencia.lic", StringComparison.OrdinalIgnoreCase)
             || r.StartsWith("certificado-panel.", StringComparison.OrdinalIgnoreCase)
             || r.StartsWith("logs/", StringComparison.OrdinalIgnoreCase);
@@ -49,49 +49,49 @@ public sealed class ProcesoDeDesinstalacion
 
     public ResultadoDeDesinstalacion Ejecutar(IProgress<EventoDeInstalacion> progreso)
     {
-        var r = new ResultadoDeDesinstalacion();
+        var resultado = new ResultadoDeDesinstalacion();
         var acciones = new Action<Action<string>>[]
         {
-            registrar => { _ops.CerrarProceso("CybeTia.Bandeja"); registrar("Icono cerrado."); },
-            registrar => { _ops.QuitarInicioAutomatico("CybeTiaBandeja"); registrar("Inicio automático quitado."); },
+            registrar => { _ops.CerrarProceso(Producto.ProcesoDeBandeja); registrar("Icono cerrado."); },
+            registrar => { _ops.QuitarInicioAutomatico(Producto.InicioAutomaticoDeBandeja); registrar("Inicio automático quitado."); },
             registrar => QuitarServicio(registrar),
-            registrar => { _ops.QuitarReglaDeFirewall("CybeTia - Panel"); registrar("Regla quitada (si existía)."); },
+            registrar => { _ops.QuitarReglaDeFirewall(Producto.ReglaDeFirewall); registrar("Regla quitada (si existía)."); },
             registrar => QuitarCertificado(registrar),
-            registrar => { _ops.QuitarDesinstalador("CybeTia"); registrar("Quitado de Aplicaciones instaladas."); },
-            registrar => BorrarArchivos(r, registrar),
+            registrar => { _ops.QuitarDesinstalador(Producto.ClaveDeDesinstalacion); registrar("Quitado de Aplicaciones instaladas."); },
+            registrar => BorrarArchivos(resultado, registrar),
         };
 
         for (var i = 0; i < acciones.Length; i++)
         {
             progreso.Report(new EventoDeInstalacion(i, EstadoDePaso.EnCurso, Pasos[i]));
-            var avisosAntes = r.Avisos.Count;
+            var avisosAntes = resultado.Avisos.Count;
             try
             {
                 acciones[i](m => progreso.Report(new EventoDeInstalacion(-1, EstadoDePaso.EnCurso, m)));
             }
-            catch (ProcesoDeInstalacion.PasoOmitido o)
+            catch (ProcesoDeInstalacion.PasoOmitido omitido)
             {
-                progreso.Report(new EventoDeInstalacion(i, EstadoDePaso.Omitido, o.Message));
+                progreso.Report(new EventoDeInstalacion(i, EstadoDePaso.Omitido, omitido.Message));
                 continue;
             }
             catch (Exception e)
             {
-                r.Error = $"{Pasos[i]}: {ProcesoDeInstalacion.Describir(e)}";
+                resultado.Error = $"{Pasos[i]}: {ProcesoDeInstalacion.Describir(e)}";
                 progreso.Report(new EventoDeInstalacion(i, EstadoDePaso.Error, ProcesoDeInstalacion.Describir(e)));
-                return r;
+                return resultado;
             }
-            progreso.Report(new EventoDeInstalacion(i, r.Avisos.Count > avisosAntes ? EstadoDePaso.CompletadoConAviso : EstadoDePaso.Completado, "Listo."));
+            progreso.Report(new EventoDeInstalacion(i, resultado.Avisos.Count > avisosAntes ? EstadoDePaso.CompletadoConAviso : EstadoDePaso.Completado, "Listo."));
         }
 
-        r.Exito = true;
-        return r;
+        resultado.Exito = true;
+        return resultado;
     }
 
     private void QuitarServicio(Action<string> registrar)
     {
-        if (_ops.ConsultarServicio("CybeTia") == EstadoDeServicio.NoInstalado)
+        if (_ops.ConsultarServicio(Producto.NombreDelServicio) == EstadoDeServicio.NoInstalado)
             throw new ProcesoDeInstalacion.PasoOmitido("El servicio no estaba instalado.");
-        _ops.DetenerYEliminarServicio("CybeTia");
+        _ops.DetenerYEliminarServicio(Producto.NombreDelServicio);
         registrar("Servicio detenido y quitado.");
     }
 
@@ -102,8 +102,8 @@ public sealed class ProcesoDeDesinstalacion
 
         // El huella se calcula del .cer en vez de escribirlo a mano: escribirlo mal habría sacado de
         // confianza el certificado de otra cosa.
-        using var c = new System.Security.Cryptography.X509Certificates.X509Certificate2(cer);
-        _ops.QuitarCertificadoDeConfianza(c.Thumbprint);
+        using var certificado = new System.Security.Cryptography.X509Certificates.X509Certificate2(cer);
+        _ops.QuitarCertificadoDeConfianza(certificado.Thumbprint);
         registrar("Certificado quitado de las entidades de confianza.");
     }
 
@@ -114,7 +114,7 @@ public sealed class ProcesoDeDesinstalacion
         if (_borrarDatos)
         {
             _ops.EliminarCarpeta(_carpeta);
-            registrar($"Carpeta de instalación borrada, con la configuración y los datos.");
+            registrar("Carpeta de instalación borrada, con la configuración y los datos.");
             return;
         }
 

@@ -86,16 +86,15 @@ public sealed class ProcesoDeInstalacion
             registrar => VerificarConexion(destino, resultado, registrar),
         };
 
-        for (var i = 0; i < pasos.Length; i++)
+        for (var paso = 0; paso < pasos.Length; paso++)
         {
-            var paso = i;
             // The step index reported here is the same index into Pasos, so the array of step
             // actions and Pasos must stay in the same order and length.
             progreso.Report(new EventoDeInstalacion(paso, EstadoDePaso.EnCurso, Pasos[paso]));
 
             // Counting warnings before the step lets only the ones this step added decide between
             // CompletadoConAviso and Completado.
-            var avisos = resultado.Avisos.Count;
+            var avisosAntes = resultado.Avisos.Count;
             try
             {
                 // Free-form progress lines go out with index -1 so the listener can tell them from
@@ -121,9 +120,9 @@ public sealed class ProcesoDeInstalacion
                 return resultado;
             }
 
-            var huboAvisos = resultado.Avisos.Count > avisos;
+            var huboAvisos = resultado.Avisos.Count > avisosAntes;
             progreso.Report(new EventoDeInstalacion(paso, huboAvisos ? EstadoDePaso.CompletadoConAviso : EstadoDePaso.Completado,
-                huboAvisos ? string.Join(" ", resultado.Avisos.Skip(avisos)) : "Listo."));
+                huboAvisos ? string.Join(" ", resultado.Avisos.Skip(avisosAntes)) : "Listo."));
         }
 
         // The panel URL uses the machine address only when the panel is reachable from the
@@ -296,14 +295,14 @@ public sealed class ProcesoDeInstalacion
 
         try
         {
-            var combinadoPorConjunto = ConfiguradorDeAppsettings.ConservarExistente(
+            var combinacion = ConfiguradorDeAppsettings.ConservarExistente(
                 File.ReadAllText(instalado), File.ReadAllText(delPaquete));
-            File.WriteAllText(instalado, combinadoPorConjunto.Json);
+            File.WriteAllText(instalado, combinacion.Json);
 
-            registrar(combinadoPorConjunto.ClavesAgregadas.Count == 0
+            registrar(combinacion.ClavesAgregadas.Count == 0
                 ? $"Se conservó la configuración existente (copia en {Path.GetFileName(respaldo)})."
-                : $"Se conservó la configuración existente y se agregaron {combinadoPorConjunto.ClavesAgregadas.Count} claves nuevas " +
-                  $"({string.Join(", ", combinadoPorConjunto.ClavesAgregadas.Take(6))}{(combinadoPorConjunto.ClavesAgregadas.Count > 6 ? ", …" : "")}). " +
+                : $"Se conservó la configuración existente y se agregaron {combinacion.ClavesAgregadas.Count} claves nuevas " +
+                  $"({string.Join(", ", combinacion.ClavesAgregadas.Take(6))}{(combinacion.ClavesAgregadas.Count > 6 ? ", …" : "")}). " +
                   $"Copia en {Path.GetFileName(respaldo)}.");
         }
         catch (Exception ex) when (ex is FormatException or JsonException)
@@ -357,14 +356,14 @@ public sealed class ProcesoDeInstalacion
         }
         else
         {
-            registrar($"Acceso a XProtect con la identidad de Windows de la cuenta del servicio.");
+            registrar("Acceso a XProtect con la identidad de Windows de la cuenta del servicio.");
         }
     }
 
     private void OtorgarPermisos(string destino, Action<string> registrar)
     {
         // Compared by exact text, so only the literal "LocalSystem" skips granting permissions.
-        if (_opciones.CuentaDelServicio == "LocalSystem")
+        if (_opciones.CuentaDelServicio == OpcionesDeInstalacion.CuentaLocalSystem)
         {
             throw new PasoOmitido("LocalSystem ya tiene acceso completo.");
         }
@@ -449,7 +448,7 @@ public sealed class ProcesoDeInstalacion
 
                 registrar($"El servicio no arrancó a tiempo (intento {intento} de {IntentosDeInicio}): {Describir(ex)} Se reintenta.");
                 // The service process name is used to kill a half-started process before retrying.
-                _ops.CerrarProceso(Producto.NombreDelServicio);
+                _ops.CerrarProceso(Producto.ProcesoDelServicio);
                 _ops.Esperar(EsperaEntreIntentos);
                 continue;
             }
@@ -551,7 +550,7 @@ public sealed class ProcesoDeInstalacion
     {
         var mensaje = $"El servicio no arrancó tras {IntentosDeInicio} intentos. Causa informada por Windows: {Describir(ex)}";
 
-        var rechazo = Path.Combine(destino, "licencia-rechazo.log");
+        var rechazo = Path.Combine(destino, GuardiaDeArranque.ArchivoDeRechazos);
         // The 2 s slack accepts a rejection written just before the start time was taken; older
         // rejections are ignored.
         if (File.Exists(rechazo) && File.GetLastWriteTime(rechazo) >= desde.AddSeconds(-2))
@@ -579,7 +578,7 @@ public sealed class ProcesoDeInstalacion
     /// <summary>Explica por qué el servicio se detuvo después de iniciar.</summary>
     private static string MotivoDeCaida(string destino, DateTime desde)
     {
-        var rechazo = Path.Combine(destino, "licencia-rechazo.log");
+        var rechazo = Path.Combine(destino, GuardiaDeArranque.ArchivoDeRechazos);
         if (File.Exists(rechazo) && File.GetLastWriteTime(rechazo) >= desde.AddSeconds(-2))
         {
             var ultimo = File.ReadLines(rechazo).LastOrDefault(l => l.Trim().Length > 0);
@@ -650,10 +649,10 @@ public sealed class ProcesoDeInstalacion
             resultado.Avisos.Add("El servicio está en ejecución, pero todavía no informó el inventario de cámaras. Revisá el panel en unos minutos.");
         }
 
-        var eventType = Regex.Match(registro, @"Analytics Event Types: (\d+) creados, (\d+) ya existian");
-        if (eventType.Success)
+        var tiposDeEvento = Regex.Match(registro, @"Analytics Event Types: (\d+) creados, (\d+) ya existian");
+        if (tiposDeEvento.Success)
         {
-            registrar($"Tipos de evento analítico listos ({eventType.Groups[1].Value} creados, {eventType.Groups[2].Value} existentes).");
+            registrar($"Tipos de evento analítico listos ({tiposDeEvento.Groups[1].Value} creados, {tiposDeEvento.Groups[2].Value} existentes).");
         }
     }
 

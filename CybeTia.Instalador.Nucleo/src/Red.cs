@@ -38,15 +38,15 @@ public static class DireccionesDelEquipo
 
         int Puntaje(InterfazDeRed i)
         {
-            bool vLocal = !Virtual.IsMatch(i.Descripcion);
+            bool fisica = !Virtual.IsMatch(i.Descripcion);
             bool cableado = i.Tipo is System.Net.NetworkInformation.NetworkInterfaceType.Ethernet
                 or System.Net.NetworkInformation.NetworkInterfaceType.FastEthernetT or System.Net.NetworkInformation.NetworkInterfaceType.GigabitEthernet;
             // Scores run 0 to 7: tier times two, plus one without gateway. Physical ethernet with
             // gateway = 0; virtual non-wired without gateway = 7. OrderBy is stable, so ties keep
             // enumeration order.
-            return Nivel(cableado, vLocal) * 2 + (i.TieneGateway ? 0 : 1);
+            return Nivel(cableado, fisica) * 2 + (i.TieneGateway ? 0 : 1);
 
-            static byte Nivel(bool cableado, bool vLocal) => (cableado, vLocal) switch
+            static byte Nivel(bool cableado, bool fisica) => (cableado, fisica) switch
             {
                 (true,  true ) => 0,   // ethernet física
                 (false, true ) => 1,   // otra interfaz física
