@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using CybeTia.Instalador.Nucleo;
-using IOPruebaXProtect = CybeTia.Instalador.Nucleo.ProbadorDeXProtect;
 
 namespace CybeTia.Instalador.Ui;
 
@@ -39,7 +38,7 @@ internal sealed class DialogoOpciones : Form
         Margin = new Padding(0, 4, 0, 0),
     };
     private readonly string _carpetaDelPaquete;
-    private Button _probar = null!;
+    private readonly Button _probar;
     private CancellationTokenSource? _cancelarPrueba;
 
     public DialogoOpciones(OpcionesDeInstalacion opciones, string carpetaDelPaquete)
@@ -82,8 +81,7 @@ internal sealed class DialogoOpciones : Form
         // empty in these rows.
         panel.RowCount++;
         panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        panel.Controls.Add(Estilo.Parrafo("Si el Management Server o el Event Server están en otro servidor, indicá su dirección; \"localhost\" es este equipo.", Estilo.Chica, Estilo.TextoSecundario, 10), 1, panel.RowCount
- - 1);
+        panel.Controls.Add(Estilo.Parrafo("Si el Management Server o el Event Server están en otro servidor, indicá su dirección; \"localhost\" es este equipo.", Estilo.Chica, Estilo.TextoSecundario, 10), 1, panel.RowCount - 1);
 
         var cuentaLayout = new FlowLayoutPanel
         {
@@ -97,8 +95,7 @@ internal sealed class DialogoOpciones : Form
         panel.RowCount++;
         panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         var notaCuenta = Estilo.Parrafo("La cuenta debe estar en el rol Administrators de XProtect (Management Client > Seguridad > Roles). Con el VMS en otro servidor, usá una cuenta de dominio: Network Service accede como la cuenta del equipo. Una cuenta de usuario necesita además el derecho \"Iniciar sesión como servicio\".", Estilo.Chica, Estilo.TextoSecundario, 10);
-        panel.Controls.Add(notaCuenta, 1, panel.RowCount
- - 1);
+        panel.Controls.Add(notaCuenta, 1, panel.RowCount - 1);
 
         _probar = Estilo.Boton("Probar conexión", async (_, _) => await ProbarAsync());
         _probar.Margin = new Padding(22, 6, 0, 0);
@@ -123,13 +120,11 @@ internal sealed class DialogoOpciones : Form
         Fila(panel, "Acceso a XProtect", accesoLayout);
         panel.RowCount++;
         panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        panel.Controls.Add(Estilo.Parrafo("Cómo lee el servicio las cámaras de Milestone. El usuario básico debe estar en el rol Administrators; su contraseña queda en appsettings.json, legible solo para administradores y el servicio. Marcá «sin cifrar (http)» si el Management Server no tiene https o es anterior a XProtect 2021 R1.", Estilo.Chica, Estilo.TextoSecundario, 10), 1, panel.RowCount
- - 1);
+        panel.Controls.Add(Estilo.Parrafo("Cómo lee el servicio las cámaras de Milestone. El usuario básico debe estar en el rol Administrators; su contraseña queda en appsettings.json, legible solo para administradores y el servicio. Marcá «sin cifrar (http)» si el Management Server no tiene https o es anterior a XProtect 2021 R1.", Estilo.Chica, Estilo.TextoSecundario, 10), 1, panel.RowCount - 1);
 
         panel.RowCount++;
         panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        panel.Controls.Add(_firewall, 1, panel.RowCount
- - 1);
+        panel.Controls.Add(_firewall, 1, panel.RowCount - 1);
 
         // El espaciador absorbe el alto sobrante y empuja los botones a la base.
         panel.RowCount++;
@@ -257,8 +252,8 @@ internal sealed class DialogoOpciones : Form
         {
             // The 100-second limit is a little above the 90 seconds announced to the user, so a
             // slow but valid answer still fits.
-            var resultado = await IOPruebaXProtect.ProbarAsync(
-                IOPruebaXProtect.RutaDelSidecar(_carpetaDelPaquete),
+            var resultado = await ProbadorDeXProtect.ProbarAsync(
+                ProbadorDeXProtect.RutaDelSidecar(_carpetaDelPaquete),
                 opciones,
                 TimeSpan.FromSeconds(100),
                 cancelar.Token);
@@ -348,7 +343,7 @@ internal sealed class DialogoOpciones : Form
         // reaching this check. Other names for this machine, such as its own host name or its IP,
         // don't count.
         return anfitrion is "" or "127.0.0.1" or "::1" ||
-               host.Trim().Equals("localhost", StringComparison.OrdinalIgnoreCase);
+               anfitrion.Equals("localhost", StringComparison.OrdinalIgnoreCase);
     }
 
     private void Asignar(string cuenta, string? password)
@@ -382,11 +377,9 @@ internal sealed class DialogoOpciones : Form
             AutoSize = true,
             Anchor = AnchorStyles.Left,
             Margin = new Padding(0, 5, 8, 4),
-        }, 0, t.RowCount
- - 1);
+        }, 0, t.RowCount - 1);
         control.Margin = new Padding(0, 2, 0, 4);
-        t.Controls.Add(control, 1, t.RowCount
- - 1);
+        t.Controls.Add(control, 1, t.RowCount - 1);
     }
 
     /// Caja + botón en la celda de una fila: el botón queda a la derecha de la caja.

@@ -41,13 +41,13 @@ internal static class Estilo
     }
 
     /// <summary>Etiqueta de texto que se ajusta al ancho disponible.</summary>
-    public static Label Parrafo(string texto, Font? fuente = null, Color? color = null, int separacion = 10, int marginSuperior = 0) => new()
+    public static Label Parrafo(string texto, Font? fuente = null, Color? color = null, int separacion = 10, int margenSuperior = 0) => new()
     {
         Text = texto,
         AutoSize = true,
         Font = fuente ?? Normal,
         ForeColor = color ?? SystemColors.ControlText,
-        Margin = new Padding(0, marginSuperior, 0, separacion),
+        Margin = new Padding(0, margenSuperior, 0, separacion),
         Anchor = AnchorStyles.Left | AnchorStyles.Right,
         UseMnemonic = false
     };
@@ -67,7 +67,7 @@ internal static class Estilo
         // line up one under another.
         fila.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 22));
         fila.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        fila.Controls.Add(new Label { Text = simbolo, ForeColor = color ?? Acento, Font = Negrita, AutoSize = true, Margin = new Padding(0) }, 0, 0);
+        fila.Controls.Add(new Label { Text = simbolo, ForeColor = color ?? Acento, Font = Negrita, AutoSize = true, Margin = Padding.Empty }, 0, 0);
         // A zero bottom margin here, because the row already carries its own bottom margin of 6.
         fila.Controls.Add(Parrafo(texto, separacion: 0), 1, 0);
         return fila;

@@ -110,7 +110,7 @@ internal sealed class PaginaInstalacion : Pagina
 
     public override bool PuedeCancelar => _exito == false;
 
-    public override string? TextoCancelar => "Cerrar";
+    public override string TextoCancelar => "Cerrar";
 
     /// <summary>
     /// async void because the wizard calls this as an event-style hook. The _iniciada guard makes

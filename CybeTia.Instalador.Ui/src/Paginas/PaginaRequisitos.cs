@@ -149,7 +149,7 @@ internal sealed class PaginaRequisitos : Pagina
         var marca = new Label
         {
             Text = simbolo, ForeColor = color, Font = Estilo.Simbolo, AutoSize = true,
-            Margin = new Padding(0, 0, 0, 0),
+            Margin = Padding.Empty,
         };
         fila.Controls.Add(marca, 0, 0);
         fila.SetRowSpan(marca, 2);

@@ -17,12 +17,12 @@ internal sealed class PaginaBienvenida : Pagina
             "Esta integración lee las analíticas de las cámaras Elmebex (detección de intrusión y cruce de línea) y las convierte en eventos de Milestone XProtect, identificando en qué zona o línea ocurrió cada una. Así podés definir alarmas distintas por zona, en lugar de una única alarma genérica por cámara."));
 
         Estilo.Agregar(columna, Estilo.Recuadro(
-            Estilo.Parrafo("Qué es y qué no es", Estilo.Seccion, marginSuperior: 6),
+            Estilo.Parrafo("Qué es y qué no es", Estilo.Seccion, margenSuperior: 6),
             Estilo.Vineta("No es un plug-in MIP: no se instala dentro del Smart Client ni del Management Client."),
             Estilo.Vineta("Es un bridge: un servicio de Windows independiente que conecta la SUNAPI de las cámaras Elmebex con los eventos analíticos de XProtect."),
             Estilo.Vineta("No requiere licencias extras de Milestone ni de Elmebex. Solo necesita la licencia de esta integración, que se emite para este servidor durante la instalación.")));
 
-        Estilo.Agregar(columna, Estilo.Parrafo("El asistente te va a guiar por estos pasos:", Estilo.Negrita, marginSuperior: 6));
+        Estilo.Agregar(columna, Estilo.Parrafo("El asistente te va a guiar por estos pasos:", Estilo.Negrita, margenSuperior: 6));
         Estilo.Agregar(columna, Estilo.Vineta("Revisar que el servidor cumpla los requisitos (Milestone XProtect es obligatorio).", "1"));
         Estilo.Agregar(columna, Estilo.Vineta("Obtener la huella de este servidor y solicitar la licencia.", "2"));
         Estilo.Agregar(columna, Estilo.Vineta("Adjuntar el archivo de licencia (.lic).", "3"));
@@ -77,18 +77,18 @@ internal sealed class PaginaFinal : Pagina
         // This assumes the install step filled in both the result and the options before this page
         // is shown. If either is null, it fails here.
         var resultado = Estado.Resultado!;
-        var opciones = Estado.Opciones!;
+        var opciones = Estado.Opciones;
 
-        var c = _columna;
+        var columna = _columna;
         // The column is rebuilt from scratch on every entry. Clearing the row styles and resetting
         // RowCount keeps old rows from accumulating, and layout is suspended so the rebuild
         // happens in one pass.
-        c.SuspendLayout();
-        c.Controls.Clear();
-        c.RowStyles.Clear();
-        c.RowCount = 0;
+        columna.SuspendLayout();
+        columna.Controls.Clear();
+        columna.RowStyles.Clear();
+        columna.RowCount = 0;
 
-        Estilo.Agregar(c, Estilo.Parrafo(
+        Estilo.Agregar(columna, Estilo.Parrafo(
             "Las detecciones de las cámaras Elmebex llegan a XProtect como eventos analíticos identificados por zona, que se pueden asociar a alarmas."));
 
         // The review box appears only when there is at least one warning.
@@ -99,12 +99,12 @@ internal sealed class PaginaFinal : Pagina
                 Estilo.Parrafo("Para revisar", Estilo.Seccion, Estilo.Aviso, 6)
             };
             avisos.AddRange(resultado.Avisos.Select(a => Estilo.Vineta(a, "!", Estilo.Aviso)));
-            Estilo.Agregar(c, Estilo.Recuadro(Estilo.Aviso, avisos.ToArray()));
+            Estilo.Agregar(columna, Estilo.Recuadro(Estilo.Aviso, avisos.ToArray()));
         }
 
         var datos = new List<Control>
         {
-            Estilo.Parrafo("Datos de la instalación", Estilo.Seccion, marginSuperior: 6),
+            Estilo.Parrafo("Datos de la instalación", Estilo.Seccion, margenSuperior: 6),
             Enlace("Panel web", resultado.UrlDelPanel, resultado.UrlDelPanel),
             Enlace("Carpeta", opciones.RutaDeInstalacion, opciones.RutaDeInstalacion),
             Enlace("Registros", Path.Combine(opciones.RutaDeInstalacion, "logs"), Path.Combine(opciones.RutaDeInstalacion, "logs")),
@@ -120,11 +120,11 @@ internal sealed class PaginaFinal : Pagina
         {
             datos.Add(Dato("Cámaras Elmebex", n.ToString()));
         }
-        Estilo.Agregar(c, Estilo.Recuadro(datos.ToArray()));
+        Estilo.Agregar(columna, Estilo.Recuadro(datos.ToArray()));
 
-        Estilo.Agregar(c, Estilo.Parrafo("Siguiente paso", Estilo.Seccion, marginSuperior: 6));
-        Estilo.Agregar(c, Estilo.Vineta("En Management Client, creá las definiciones de alarma sobre los tipos de evento \"Elmebex Intrusion_N\" y \"Elmebex Line Crossing_N\" (o \"Elmebex Zona_N\" si agrupás zonas en el panel), eligiendo la cámara como origen."));
-        Estilo.Agregar(c, Estilo.Vineta("La guía de uso completa está en la wiki de la integración:"));
+        Estilo.Agregar(columna, Estilo.Parrafo("Siguiente paso", Estilo.Seccion, margenSuperior: 6));
+        Estilo.Agregar(columna, Estilo.Vineta("En Management Client, creá las definiciones de alarma sobre los tipos de evento \"Elmebex Intrusion_N\" y \"Elmebex Line Crossing_N\" (o \"Elmebex Zona_N\" si agrupás zonas en el panel), eligiendo la cámara como origen."));
+        Estilo.Agregar(columna, Estilo.Vineta("La guía de uso completa está en la wiki de la integración:"));
         var guia = new LinkLabel
         {
             Text = "https://elmebex-integration.example",
@@ -132,12 +132,12 @@ internal sealed class PaginaFinal : Pagina
             Margin = new Padding(30, 0, 0, 10)
         };
         guia.LinkClicked += (_, _) => Estilo.Abrir("https://elmebex-integration.example");
-        Estilo.Agregar(c, guia);
+        Estilo.Agregar(columna, guia);
 
-        Estilo.Agregar(c, _abrirPanel);
-        Estilo.Agregar(c, Estilo.Parrafo("Consultas, soporte y renovaciones de licencia: licencias@soporte.example", Estilo.Chica, Estilo.TextoSecundario, 10));
+        Estilo.Agregar(columna, _abrirPanel);
+        Estilo.Agregar(columna, Estilo.Parrafo("Consultas, soporte y renovaciones de licencia: licencias@soporte.example", Estilo.Chica, Estilo.TextoSecundario, 10));
 
-        c.ResumeLayout(true);
+        columna.ResumeLayout(true);
     }
 
     public void Finalizar()
@@ -226,7 +226,7 @@ internal sealed class PaginaHuella : Pagina
         var columna = Estilo.Columna();
         Estilo.Agregar(columna, Estilo.Parrafo(
             "La licencia se emite para un servidor en particular. Esta es la huella que lo identifica:",
-            marginSuperior: 6));
+            margenSuperior: 6));
 
         _huella = new TextBox
         {
@@ -261,7 +261,7 @@ internal sealed class PaginaHuella : Pagina
         _aviso.Visible = false;
 
         var pasos = Estilo.Recuadro(
-            Estilo.Parrafo("Cómo solicitar la licencia", Estilo.Seccion, marginSuperior: 6),
+            Estilo.Parrafo("Cómo solicitar la licencia", Estilo.Seccion, margenSuperior: 6),
             Estilo.Vineta("Recomendado: escaneá el código QR con la cámara del celular. Se abre el correo a licencias@soporte.example con la huella exacta ya cargada, sin tipear nada.", "1"),
             Estilo.Vineta("Completá la empresa y un contacto técnico, y envialo. Sin celular, usá los botones de arriba para copiar la huella o guardarla en un archivo.", "2"),
             Estilo.Vineta("Te respondemos con el archivo licencia.lic emitido para este servidor.", "3"),
