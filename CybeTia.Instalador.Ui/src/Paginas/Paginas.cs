@@ -79,16 +79,15 @@ internal sealed class PaginaFinal : Pagina
         var resultado = Estado.Resultado!;
         var opciones = Estado.Opciones;
 
-        var columna = _columna;
         // The column is rebuilt from scratch on every entry. Clearing the row styles and resetting
         // RowCount keeps old rows from accumulating, and layout is suspended so the rebuild
         // happens in one pass.
-        columna.SuspendLayout();
-        columna.Controls.Clear();
-        columna.RowStyles.Clear();
-        columna.RowCount = 0;
+        _columna.SuspendLayout();
+        _columna.Controls.Clear();
+        _columna.RowStyles.Clear();
+        _columna.RowCount = 0;
 
-        Estilo.Agregar(columna, Estilo.Parrafo(
+        Estilo.Agregar(_columna, Estilo.Parrafo(
             "Las detecciones de las cámaras Elmebex llegan a XProtect como eventos analíticos identificados por zona, que se pueden asociar a alarmas."));
 
         // The review box appears only when there is at least one warning.
@@ -99,7 +98,7 @@ internal sealed class PaginaFinal : Pagina
                 Estilo.Parrafo("Para revisar", Estilo.Seccion, Estilo.Aviso, 6)
             };
             avisos.AddRange(resultado.Avisos.Select(a => Estilo.Vineta(a, "!", Estilo.Aviso)));
-            Estilo.Agregar(columna, Estilo.Recuadro(Estilo.Aviso, avisos.ToArray()));
+            Estilo.Agregar(_columna, Estilo.Recuadro(Estilo.Aviso, avisos.ToArray()));
         }
 
         var datos = new List<Control>
@@ -120,11 +119,11 @@ internal sealed class PaginaFinal : Pagina
         {
             datos.Add(Dato("Cámaras Elmebex", n.ToString()));
         }
-        Estilo.Agregar(columna, Estilo.Recuadro(datos.ToArray()));
+        Estilo.Agregar(_columna, Estilo.Recuadro(datos.ToArray()));
 
-        Estilo.Agregar(columna, Estilo.Parrafo("Siguiente paso", Estilo.Seccion, margenSuperior: 6));
-        Estilo.Agregar(columna, Estilo.Vineta("En Management Client, creá las definiciones de alarma sobre los tipos de evento \"Elmebex Intrusion_N\" y \"Elmebex Line Crossing_N\" (o \"Elmebex Zona_N\" si agrupás zonas en el panel), eligiendo la cámara como origen."));
-        Estilo.Agregar(columna, Estilo.Vineta("La guía de uso completa está en la wiki de la integración:"));
+        Estilo.Agregar(_columna, Estilo.Parrafo("Siguiente paso", Estilo.Seccion, margenSuperior: 6));
+        Estilo.Agregar(_columna, Estilo.Vineta("En Management Client, creá las definiciones de alarma sobre los tipos de evento \"Elmebex Intrusion_N\" y \"Elmebex Line Crossing_N\" (o \"Elmebex Zona_N\" si agrupás zonas en el panel), eligiendo la cámara como origen."));
+        Estilo.Agregar(_columna, Estilo.Vineta("La guía de uso completa está en la wiki de la integración:"));
         var guia = new LinkLabel
         {
             Text = "https://elmebex-integration.example",
@@ -132,12 +131,12 @@ internal sealed class PaginaFinal : Pagina
             Margin = new Padding(30, 0, 0, 10)
         };
         guia.LinkClicked += (_, _) => Estilo.Abrir("https://elmebex-integration.example");
-        Estilo.Agregar(columna, guia);
+        Estilo.Agregar(_columna, guia);
 
-        Estilo.Agregar(columna, _abrirPanel);
-        Estilo.Agregar(columna, Estilo.Parrafo("Consultas, soporte y renovaciones de licencia: licencias@soporte.example", Estilo.Chica, Estilo.TextoSecundario, 10));
+        Estilo.Agregar(_columna, _abrirPanel);
+        Estilo.Agregar(_columna, Estilo.Parrafo("Consultas, soporte y renovaciones de licencia: licencias@soporte.example", Estilo.Chica, Estilo.TextoSecundario, 10));
 
-        columna.ResumeLayout(true);
+        _columna.ResumeLayout(true);
     }
 
     public void Finalizar()
